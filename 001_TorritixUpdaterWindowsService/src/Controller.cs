@@ -12,12 +12,13 @@ namespace Torritix.Updater.WindowsService
     using System.Threading;
     using Core;
     using Core.Drivers.Models;
-    using Core.Drivers.Models.DeviceDrivers;
+    using static Core.Drivers.Models.DeviceDrivers;
     using Core.Localization;
     using Core.WCF;
     using DownloadManagerApps;
     using DownloadManagerImpl;
     using log4net;
+    using k = Torritix.Updater.Core.AppConstants;
 
     public class Controller : IDisposable
     {
@@ -202,6 +203,7 @@ namespace Torritix.Updater.WindowsService
 
         private void OnResumeAllOperations()
         {
+            _downloadManager.ResumeAll(true);
         }
 
         private void CancelAllUpdates()
@@ -775,7 +777,7 @@ namespace Torritix.Updater.WindowsService
             {
                 Log.InfoFormat("All downloads and installations seem to be complete.");
                 ResetController();
-                AppStateData.AppState = AppState.Complete;
+                AppStateData.AppState = AppState.UpdatesComplete;
             }
         }
 

@@ -4,16 +4,10 @@ using System;
 using System.ServiceProcess;
 using System.Configuration.Install;
 using System.ServiceModel;
-using Torritix.Updater.WindowsService.Drivers.RemoteServices;
-using Torritix.Updater.WindowsService.Drivers.RemoteServices.Updater;
-using Torritix.Updater.WindowsService.BITS;
 using Torritix.Updater.Core;
 using Torritix.Updater.WindowsService.Scanning;
-using Torritix.Updater.Core.Drivers.Models.DeviceDrivers;
-using Torritix.Updater.Core.Drivers.Models.Scheduler;
+using static Torritix.Updater.Core.Drivers.Models.DeviceDrivers;
 using System.Linq;
-using Torritix.Updater.Core.DarkProxy;
-using Torritix.Updater.Core.Drivers.Models.Debug;
 using System.Security.Cryptography;
 using System.Security.Permissions;
 

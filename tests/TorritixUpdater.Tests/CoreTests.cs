@@ -51,19 +51,12 @@ namespace Torritix.Updater.Tests
             byte[] installer = { 1, 2, 3, 4 };
             _server.Add(InstallerUrl, installer);
             string hash = hashMatches ? BitConverter.ToString(MD5.Create().ComputeHash(installer)).Replace("-", "") : new string('0', 32);
-            AppConstants.File.DownloadsPath = NewTempDir();
+            AppConstants.File.DownloadsPath = Helpers.NewTempDir();
 
             bool started = AppConfigUtil.UpgradeClient(new AppConfig { AvailableVersion = new Version(9, 0), AppUrl = InstallerUrl, AppHash = hash });
 
             Assert.False(started);
             Assert.Empty(Directory.GetFiles(AppConstants.File.DownloadsPath, "*", SearchOption.AllDirectories));
-        }
-
-        internal static string NewTempDir()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "torritix-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
         }
     }
 

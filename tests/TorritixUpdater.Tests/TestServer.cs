@@ -24,6 +24,9 @@ namespace Torritix.Updater.Tests
         public static readonly TestServer Instance = new TestServer();
 
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
+        /// While closed, a request for HeldUrl waits before it is answered.
+        public readonly ManualResetEvent Gate = new ManualResetEvent(true);
+        public string HeldUrl;
         private readonly X509Certificate2 _certificate;
         public readonly int Port;
 
@@ -83,6 +86,8 @@ namespace Torritix.Updater.Tests
                         stream = ssl;
                         url = "https://" + url.Split(':')[0] + ReadHeader(stream).Split(' ')[1];
                     }
+                    if (url == HeldUrl)
+                        Gate.WaitOne();
                     byte[] body;
                     lock (Files) Files.TryGetValue(url, out body);
                     Write(stream, string.Format("HTTP/1.1 {0}\r\nContent-Length: {1}\r\nConnection: close\r\n\r\n",
@@ -113,6 +118,33 @@ namespace Torritix.Updater.Tests
         {
             byte[] bytes = Encoding.ASCII.GetBytes(text);
             stream.Write(bytes, 0, bytes.Length);
+        }
+    }
+
+    public static class Helpers
+    {
+        public static string NewTempDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "torritix-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// This test assembly: run as an installer, it exits with the number in its file name.
+        public static byte[] Installer()
+        {
+            return File.ReadAllBytes(Assembly.GetExecutingAssembly().Location);
+        }
+
+        public static void WaitFor(Func<bool> condition, string what)
+        {
+            DateTime end = DateTime.Now.AddSeconds(60);
+            while (!condition())
+            {
+                if (DateTime.Now > end)
+                    throw new TimeoutException("Waited in vain for " + what);
+                Thread.Sleep(50);
+            }
         }
     }
 }

@@ -34,7 +34,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
             return destinationPath;
         }
 
-        private static string EnsureWithinDownloadsPath(string localPath)
+        internal static string EnsureWithinDownloadsPath(string localPath)
         {
             string baseDir = cynovan.File.DownloadsPath;
             string fullBase = Path.GetFullPath(string.IsNullOrEmpty(baseDir) ? "." : baseDir);

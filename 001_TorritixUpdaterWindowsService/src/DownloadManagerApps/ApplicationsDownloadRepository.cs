@@ -8,9 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using BackgroundCopyManager;
-using Torritix.Updater.Core.Extensions;
 using Torritix.Updater.WindowsService.BGComplete;
-using Torritix.Updater.WindowsService.DownloadManagerApps.BGComplete;
 using Torritix.Updater.WindowsService.DownloadManagerImpl;
 using TorritixUp = Torritix.Updater.Core;
 
@@ -74,6 +72,12 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
 
 
 
+        /// The one string form of a BITS job id, as AppDownloadId carries it.
+        private static string JobKey(GUID id)
+        {
+            return new Guid(unchecked((int)id.Data1), unchecked((short)id.Data2), unchecked((short)id.Data3), id.Data4).ToString();
+        }
+
         private string DeriveJobName(string uniqueID, string sourceUrl)
         {
             return uniqueID + "_BITS_TorritixUpdateApps_" + Path.GetFileNameWithoutExtension(sourceUrl) + "_" + Guid.NewGuid();
@@ -134,7 +138,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
             List<KeyValuePair<GUID, IBackgroundCopyJob>> dupJobs = PopulateTorritixUpdateBitAppsJobs();
             foreach (KeyValuePair<GUID, IBackgroundCopyJob> job in dupJobs)
             {
-                if (job.Key.Equals(jobKey))
+                if (JobKey(job.Key) == jobKey)
                     job.Value.Cancel();
             }
         }
@@ -149,7 +153,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
             List<KeyValuePair<GUID, IBackgroundCopyJob>> dupJobs = PopulateTorritixUpdateBitAppsJobs();
             foreach (KeyValuePair<GUID, IBackgroundCopyJob> job in dupJobs)
             {
-                if (job.Key.Equals(jobKey)) job.Value.Suspend();
+                if (JobKey(job.Key) == jobKey) job.Value.Suspend();
             }
         }
 
@@ -163,7 +167,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
             List<KeyValuePair<GUID, IBackgroundCopyJob>> dupJobs = PopulateTorritixUpdateBitAppsJobs();
             foreach (KeyValuePair<GUID, IBackgroundCopyJob> job in dupJobs)
             {
-                if (job.Key.Equals(jobKey)) job.Value.Resume();
+                if (JobKey(job.Key) == jobKey) job.Value.Resume();
             }
         }
 
@@ -306,7 +310,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
             }
 
             //3) Translate and return....
-            return AdaptDownloadJobs(CoreAppMsBitsJobs);
+            return AdaptDownloadJobs(matchingMsBitsJobs);
         }
 
 
@@ -442,7 +446,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
                             + temporaryBackgroundCopyJobProgress.FilesTotal.ToString() + " files" + ""),
                         Status = temporaryBackgroundCopyJobState.ToString(),
                         ApplicationCategory = temporaryBackgroundCopyJobType.ToString(),
-                        AppDownloadId = tempId.ToString()
+                        AppDownloadId = JobKey(tempId)
                     };
 
                 //Enumerate the files to be transferred during the job

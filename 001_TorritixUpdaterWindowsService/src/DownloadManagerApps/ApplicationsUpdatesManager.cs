@@ -3,7 +3,6 @@ using dcdr = Torritix.Updater.Core;
 using System;
 using System.Management;
 using System.Linq;
-using APPmanagement;
 using log4net;
 
 

@@ -7,7 +7,6 @@ using System.Management;
 using System.Xml;
 using Torritix.Updater.Core;
 using dcdr = Torritix.Updater.Core;
-using APPmanagement;
 using log4net;
 
 

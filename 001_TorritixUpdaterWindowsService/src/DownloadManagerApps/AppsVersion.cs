@@ -4,7 +4,6 @@ using System.Linq;
 using Torritix.Updater.Core;
 using dcdr = Torritix.Updater.Core;
 using System.Management;
-using APPmanagement;
 using log4net;
 
 namespace Torritix.Updater.WindowsService.DownloadManagerApps

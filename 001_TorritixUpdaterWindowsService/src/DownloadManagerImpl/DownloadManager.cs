@@ -9,7 +9,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerImpl
     using log4net;
 
     using Torritix.Updater.Core;
-    using Torritix.Updater.Core.Drivers.Models.DeviceDrivers;
+    using static Torritix.Updater.Core.Drivers.Models.DeviceDrivers;
 
     public class DownloadManager : IDownloadManager, IDownloadEventHandler, IDownloadTransportCallbacks
     {

@@ -2,7 +2,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerImpl
 {
     using System;
     using System.Reflection;
-    using Torritix.Updater.Core.Drivers.Models.DeviceDrivers;
+    using static Torritix.Updater.Core.Drivers.Models.DeviceDrivers;
 
     public class OnDownloadCompletedEventArgs : EventArgs
     {
@@ -86,6 +86,17 @@ namespace Torritix.Updater.WindowsService.DownloadManagerImpl
         public EventCompleted(IDownloadObject dob)
 			: base(dob)
         {}
+    }
+
+    public class EventUpdated : EventFromNetworkTrasport
+    {
+        public DownloadState State { get; private set; }
+
+        public EventUpdated(IDownloadObject dob)
+			: base(dob)
+        {
+            State = new DownloadState(dob.State, dob.BytesTransferred, dob.BytesTotal);
+        }
     }
 
     public class EventTemporaryError : EventFromNetworkTrasport

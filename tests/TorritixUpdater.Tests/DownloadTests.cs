@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Torritix.Updater.Core;
+using Torritix.Updater.WindowsService;
+using Torritix.Updater.WindowsService.DownloadManagerApps;
+using Torritix.Updater.WindowsService.DownloadManagerImpl;
+using Xunit;
+using PnpDevice = Torritix.Updater.Core.Drivers.Models.DeviceDrivers.PnpDevice;
+
+namespace Torritix.Updater.Tests
+{
+    public class DownloadTests
+    {
+        private readonly TestServer _server = TestServer.Instance;
+
+        internal static PnpDevice Driver(string packageId, string file)
+        {
+            return new PnpDevice { packageID = packageId, display = packageId, pnpIdString = "PCI." + packageId, Criticality = "Urgent", ComponentType = "DRVR",
+                driverVersion = "1.0", RemoteFilePath = "FOLDER/" + file, DownloadUrl = "http://downloads.example/FOLDER/" + file, SilentInstall = "Y" };
+        }
+
+        [Fact]
+        public void DownloadManagerDeliversAPackageAfterOneThatFails()
+        {
+            AppConstants.File.DownloadsPath = Helpers.NewTempDir();
+            PnpDevice missing = Driver("MISS1", "missing.exe"), good = Driver("GOOD1", "good.exe");
+            _server.Add(good.DownloadUrl, "driver package");
+            var completed = new BlockingCollection<IDownloadObject>();
+            EventHandler<OnDownloadCompletedEventArgs> handler = (s, e) => completed.Add(e.DownloadObject);
+            IDownloadManager manager = DownloadManager.Instance;
+            manager.DownloadCompleted += handler;
+            try
+            {
+                manager.Initialize();
+                manager.QueueForDownload(missing);
+                manager.QueueForDownload(good);
+                manager.PingWorkingThread();
+
+                IDownloadObject item;
+                Assert.True(completed.TryTake(out item, 60000));
+                Assert.Equal("GOOD1", item.PId);
+                Assert.Equal(GenericDownloadState.Acknowledged, item.State);
+                Assert.Equal(14UL, item.BytesTransferred);
+                Assert.Equal("driver package", File.ReadAllText(good.LocalDestinationFile));
+                IDownloadObject failed = State.Default.Downloads.WorkingList.Single(d => d.PId == "MISS1");
+                Assert.Equal(GenericDownloadState.Cancelled, failed.State);
+            }
+            finally
+            {
+                manager.DownloadCompleted -= handler;
+            }
+        }
+
+        [Fact]
+        public void ApplicationDownloadsAreListedAndCancelledPerClient()
+        {
+            cynovan.File.DownloadsPath = Helpers.NewTempDir();
+            _server.Add("http://updates.example/Applications/downloads/apps/tool.exe", "application");
+            var downloads = new ApplicationsDownloadManager();
+
+            var app = App("TOOL", "apps/tool.exe");
+            downloads.DownloadApplication("clientA", app);
+            Helpers.WaitFor(() => File.Exists(app.DownloadFilepath), "the application's file");
+            Assert.Equal("application", File.ReadAllText(app.DownloadFilepath));
+            Assert.StartsWith(cynovan.File.DownloadsPath, app.DownloadFilepath);
+
+            downloads.DownloadApplication("clientA", App("A1", "apps/a1-missing.exe"));
+            downloads.DownloadApplication("clientB", App("B1", "apps/b1-missing.exe"));
+            List<ApplicationDownloadJobContract> jobsOfA = downloads.GetAllDownloadJobsForWCFClient("clientA");
+            Assert.Equal(new[] { "apps/a1-missing.exe" }, jobsOfA.Select(j => j.Files[0].SourcePath.Substring(j.Files[0].SourcePath.IndexOf("apps/"))));
+
+            downloads.CancelCurrentJobs(jobsOfA);
+            downloads.CancelCurrentJobs(downloads.GetAllDownloadJobsForWCFClient("clientB"));
+            Assert.Empty(downloads.GetAllDownloadJobsForWCFClient("clientA"));
+            Assert.Empty(downloads.GetAllDownloadJobsForWCFClient("clientB"));
+
+            var outside = App("EVIL", "apps/evil.exe");
+            outside.Files[0].DestinationPath = Path.Combine(Path.GetTempPath(), "evil.exe");
+            Assert.Throws<ArgumentException>(() => downloads.DownloadApplication("clientA", outside));
+        }
+
+        internal static ApplicationContract App(string id, string file)
+        {
+            return new ApplicationContract { ApplicationId = id, ApplicationName = id, ApplicationVersion = "2.0", GlobalID = id,
+                Files = new List<ApplicationFileContract> { new ApplicationFileContract { FileId = id, SourceFilenameRelative = file } } };
+        }
+
+        [Fact]
+        public void SavedDownloadsLinkTheJobsThatARestartRecovers()
+        {
+            AppConstants.File.DownloadsPath = Helpers.NewTempDir();
+            PnpDevice device = Driver("SAVE1", "saved.exe");
+            var transport = (IDownloadTransportCallbacks)DownloadManager.Instance;
+            var bits = new MsBitsWrapper();
+            bits.Initialize(transport);
+            IDownloadObject job = bits.CreateJob(device, device.LocalDestinationFile);
+            var downloads = new DownloadListWrapper();
+            downloads.Add(job);
+            DownloadListWrapper previous = State.Default.Downloads;
+            try
+            {
+                State.Default.Downloads = downloads;
+                State.Default.Save();
+                State.Default.Reload();
+
+                Assert.NotSame(downloads, State.Default.Downloads);
+                IDownloadObject recovered = new MsBitsWrapper().Initialize(transport).Single(d => d.BigId == job.BigId);
+                Assert.Null(recovered.LinkedPnpDevice);
+                State.Default.Downloads.AddRecoveredItems(new List<IDownloadObject> { recovered });
+                Assert.Equal("SAVE1", recovered.LinkedPnpDevice.packageID);
+                Assert.Equal(device.DownloadUrl, recovered.LinkedPnpDevice.DownloadUrl);
+            }
+            finally
+            {
+                job.Delete();
+                State.Default.Downloads = previous;
+            }
+        }
+    }
+}
