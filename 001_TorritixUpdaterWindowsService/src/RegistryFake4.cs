@@ -16,10 +16,8 @@ namespace Torritix.Updater.WindowsService
         {
             int separator = keyName.IndexOf('\\');
             RegistryHive hive = keyName.Substring(0, separator) == "HKEY_CURRENT_USER" ? RegistryHive.CurrentUser : RegistryHive.LocalMachine;
-            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, view == RegistryView.Registry64 ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32))
-            {
-                return baseKey.OpenSubKey(keyName.Substring(separator + 1), writable);
-            }
+            RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, view == RegistryView.Registry64 ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32);
+            return baseKey.OpenSubKey(keyName.Substring(separator + 1), writable);
         }
     }
 }
