@@ -16,6 +16,19 @@ namespace Torritix.Updater.WindowsService
             get { return DefaultInstance; }
         }
 
+        /// The service's threads read and save the state at once: one at a time.
+        public override object this[string propertyName]
+        {
+            get { lock (DefaultInstance) return base[propertyName]; }
+            set { lock (DefaultInstance) base[propertyName] = value; }
+        }
+
+        public override void Save()
+        {
+            lock (DefaultInstance)
+                base.Save();
+        }
+
         [UserScopedSetting, SettingsSerializeAs(SettingsSerializeAs.Xml)]
         public DownloadListWrapper Downloads
         {
