@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Threading;
 using Torritix.Updater.Core.Localization;
 using Torritix.Updater.Core;
+using k = Torritix.Updater.Core.AppConstants;
 
 namespace Torritix.Updater.TrayApp
 {

@@ -30,6 +30,7 @@ using Torritix.Updater.Core;
 using Torritix.Updater.Core.Localization;
 using Torritix.Updater.Core.WCF;
 using MessageBox = System.Windows.Forms.MessageBox;
+using Constants = Torritix.Updater.Core.AppConstants;
 
 namespace Torritix.Updater.TrayApp
 {

@@ -28,6 +28,7 @@ namespace Torritix.Updater.Core
         {
             public const int Factory = 0;
             public const int Manual = 1;
+            public const int User = Manual;
         }
 
         public static class File
