@@ -16,7 +16,7 @@ using PnpDevice = Torritix.Updater.Core.Drivers.Models.DeviceDrivers.PnpDevice;
 
 namespace Torritix.Updater.Tests
 {
-    public class ServiceTests
+    public class ServiceTests : IDisposable
     {
         private static readonly object Sync = new object();
         private static bool _controllerStarted;
@@ -72,57 +72,50 @@ namespace Torritix.Updater.Tests
             Assert.Contains(device.RemoteFilePath, State.Default.SuccessfulDUPInstalls.Cast<string>());
         }
 
+        /// A download of a package found by a scan whose server holds the answer until the test ends.
+        private IDownloadObject StartHeldDownload(string packageId, string file)
+        {
+            PnpDevice device = FoundByScan(packageId, file, true);
+            _server.HeldUrl = device.DownloadUrl;
+            _server.Gate.Reset();
+            UiTorritixUpdateWcfSession.OnDownload(new List<Update> { new Update { UniqueID = device.pnpIdString } });
+            return DownloadOf(device);
+        }
+
+        public void Dispose()
+        {
+            _server.HeldUrl = null;
+            _server.Gate.Set();
+        }
+
         [Fact]
         public void TrayPausesAndResumesADownload()
         {
-            PnpDevice device = FoundByScan("CTRL2", "dup_2.exe", true);
-            _server.HeldUrl = device.DownloadUrl;
-            _server.Gate.Reset();
-            try
-            {
-                UiTorritixUpdateWcfSession.OnDownload(new List<Update> { new Update { UniqueID = device.pnpIdString } });
-                IDownloadObject download = DownloadOf(device);
-                Helpers.WaitFor(() => download.State == GenericDownloadState.Connecting, "Connecting");
+            IDownloadObject download = StartHeldDownload("CTRL2", "dup_2.exe");
+            Helpers.WaitFor(() => download.State == GenericDownloadState.Connecting, "Connecting");
 
-                UiTorritixUpdateWcfSession.OnPauseAllOperations();
-                Helpers.WaitFor(() => download.State == GenericDownloadState.Stopped, "Stopped");
-                _server.Gate.Set();
-                UiTorritixUpdateWcfSession.OnResumeAllOperations();
+            UiTorritixUpdateWcfSession.OnPauseAllOperations();
+            Helpers.WaitFor(() => download.State == GenericDownloadState.Stopped, "Stopped");
+            _server.Gate.Set();
+            UiTorritixUpdateWcfSession.OnResumeAllOperations();
 
-                Helpers.WaitFor(() => AppState == AppState.ReadyToInstall, "ReadyToInstall");
-                Assert.Equal(Helpers.Installer(), File.ReadAllBytes(device.LocalDestinationFile));
-            }
-            finally
-            {
-                _server.HeldUrl = null;
-                _server.Gate.Set();
-            }
+            Helpers.WaitFor(() => AppState == AppState.ReadyToInstall, "ReadyToInstall");
+            Assert.Equal(Helpers.Installer(), File.ReadAllBytes(download.LinkedPnpDevice.LocalDestinationFile));
         }
 
         [Fact]
         public void TrayCancelsADownload()
         {
-            PnpDevice device = FoundByScan("CTRL3", "dup_3.exe", true);
-            _server.HeldUrl = device.DownloadUrl;
-            _server.Gate.Reset();
-            try
-            {
-                UiTorritixUpdateWcfSession.OnDownload(new List<Update> { new Update { UniqueID = device.pnpIdString } });
-                IDownloadObject download = DownloadOf(device);
-                Assert.Equal(AppState.Downloading, AppState);
+            IDownloadObject download = StartHeldDownload("CTRL3", "dup_3.exe");
+            Assert.Equal(AppState.Downloading, AppState);
 
-                UiTorritixUpdateWcfSession.OnCancelDownloads();
+            UiTorritixUpdateWcfSession.OnCancelDownloads();
 
-                Assert.Equal(AppState.Canceled, AppState);
-                Assert.Equal(GenericDownloadState.Cancelled, download.State);
-                Assert.Empty(State.Default.Downloads.WorkingList);
-            }
-            finally
-            {
-                _server.HeldUrl = null;
-                _server.Gate.Set();
-            }
-            Assert.False(File.Exists(device.LocalDestinationFile));
+            Assert.Equal(AppState.Canceled, AppState);
+            Assert.Equal(GenericDownloadState.Cancelled, download.State);
+            Assert.Empty(State.Default.Downloads.WorkingList);
+            _server.Gate.Set();
+            Assert.False(File.Exists(download.LinkedPnpDevice.LocalDestinationFile));
         }
 
         [Fact]
