@@ -9,6 +9,7 @@ namespace Torritix.Updater.WindowsService
     /// The service's saved state, kept across restarts.
     public sealed class State : ApplicationSettingsBase
     {
+        private static readonly object Sync = new object();
         private static readonly State DefaultInstance = (State)Synchronized(new State());
 
         public static State Default
@@ -19,13 +20,13 @@ namespace Torritix.Updater.WindowsService
         /// The service's threads read and save the state at once: one at a time.
         public override object this[string propertyName]
         {
-            get { lock (DefaultInstance) return base[propertyName]; }
-            set { lock (DefaultInstance) base[propertyName] = value; }
+            get { lock (Sync) return base[propertyName]; }
+            set { lock (Sync) base[propertyName] = value; }
         }
 
         public override void Save()
         {
-            lock (DefaultInstance)
+            lock (Sync)
                 base.Save();
         }
 
