@@ -90,7 +90,7 @@ namespace Torritix.Updater.Tests
                         Gate.WaitOne();
                     byte[] body;
                     lock (Files) Files.TryGetValue(url, out body);
-                    Write(stream, string.Format("HTTP/1.1 {0}\r\nContent-Length: {1}\r\nConnection: close\r\n\r\n",
+                    Write(stream, string.Format("HTTP/1.1 {0}\r\nContent-Length: {1}\r\nConnection: close\r\nProxy-Connection: close\r\n\r\n",
                         body == null ? "404 Not Found" : "200 OK", body == null ? 0 : body.Length));
                     if (body != null && request[0] != "HEAD")
                         stream.Write(body, 0, body.Length);
