@@ -44,19 +44,31 @@ namespace Torritix.Updater.Tests
         }
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void UpgradeClientRefusesAWrongOrUnsignedInstaller(bool hashMatches)
+        [InlineData(false, "Invalid hash for client upgrade.")]
+        [InlineData(true, "Client upgrade is not torritix-signed.")]
+        public void UpgradeClientRefusesAWrongOrUnsignedInstaller(bool hashMatches, string refusal)
         {
             byte[] installer = { 1, 2, 3, 4 };
             _server.Add(InstallerUrl, installer);
             string hash = hashMatches ? BitConverter.ToString(MD5.Create().ComputeHash(installer)).Replace("-", "") : new string('0', 32);
-            AppConstants.File.DownloadsPath = Helpers.NewTempDir();
+            // Relative (to the test's folder): under Mono the installer path check refuses an absolute Linux path.
+            string downloads = AppConstants.File.DownloadsPath = "upgrade-" + Guid.NewGuid().ToString("N");
+            string log = Path.Combine(AppConstants.File.LogPath, "Service.log");
+            long start = File.Exists(log) ? new FileInfo(log).Length : 0;
+            try
+            {
+                bool started = AppConfigUtil.UpgradeClient(new AppConfig { AvailableVersion = new Version(9, 0), AppUrl = InstallerUrl, AppHash = hash });
 
-            bool started = AppConfigUtil.UpgradeClient(new AppConfig { AvailableVersion = new Version(9, 0), AppUrl = InstallerUrl, AppHash = hash });
-
-            Assert.False(started);
-            Assert.Empty(Directory.GetFiles(AppConstants.File.DownloadsPath, "*", SearchOption.AllDirectories));
+                Assert.False(started);
+                string text = Helpers.LogSince(log, start);
+                Assert.Contains("Download complete.", text);
+                Assert.Contains(refusal, text);
+                Assert.Empty(Directory.GetFiles(downloads, "*", SearchOption.AllDirectories));
+            }
+            finally
+            {
+                Directory.Delete(downloads, true);
+            }
         }
     }
 

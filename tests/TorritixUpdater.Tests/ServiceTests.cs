@@ -214,7 +214,7 @@ namespace Torritix.Updater.Tests
             {
                 try
                 {
-                    Helpers.WaitFor(() => (text = LogSince(log, start)).Contains("Service shutting down."), "the service to stop");
+                    Helpers.WaitFor(() => (text = Helpers.LogSince(log, start)).Contains("Service shutting down."), "the service to stop");
                 }
                 finally
                 {
@@ -225,15 +225,6 @@ namespace Torritix.Updater.Tests
             Assert.Contains("Initializing Installation Manager", text);
             Assert.Contains("at System.ServiceModel.Channels.CommunicationObject.Open", text);
             Assert.Contains("Controller did not initialize; stopping the service.", text);
-        }
-
-        private static string LogSince(string log, long start)
-        {
-            using (var stream = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-            {
-                stream.Position = start;
-                return new StreamReader(stream).ReadToEnd();
-            }
         }
     }
 }

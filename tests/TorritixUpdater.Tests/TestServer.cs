@@ -136,6 +136,15 @@ namespace Torritix.Updater.Tests
             return File.ReadAllBytes(Assembly.GetExecutingAssembly().Location);
         }
 
+        public static string LogSince(string log, long start)
+        {
+            using (var stream = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            {
+                stream.Position = start;
+                return new StreamReader(stream).ReadToEnd();
+            }
+        }
+
         public static void WaitFor(Func<bool> condition, string what)
         {
             DateTime end = DateTime.Now.AddSeconds(60);
