@@ -1,16 +1,31 @@
 using System;
 using System.Linq;
+using System.Management;
 using System.Text.RegularExpressions;
+using log4net;
 using Microsoft.Win32;
 
 namespace Torritix.Updater.WindowsService
 {
     public static class MiscUtils
     {
-        /// The running Windows' OS code as the catalogs write it (e.g. W764); empty when the map has none.
+        private static readonly ILog Log = Core.Logging.GetWinServiceLogger();
+
+        /// The running Windows' OS code as the catalogs write it (e.g. W764), from the version that the
+        /// device scan reads (WMI Win32_OperatingSystem); empty when WMI fails or the map has none.
         public static string GetTorritixOsVersion()
         {
-            Version version = Environment.OSVersion.Version;
+            Version version;
+            try
+            {
+                using (var searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT Version FROM Win32_OperatingSystem"))
+                    version = searcher.Get().Cast<ManagementObject>().Select(x => new Version(x["Version"].ToString())).First();
+            }
+            catch (Exception ex)
+            {
+                Log.WarnFormat("Could not read the OS version: {0}", ex.Message);
+                return string.Empty;
+            }
             string architecture = Environment.Is64BitOperatingSystem ? "x64" : "x86";
             OperatingSystem os = OperatingSystemsMap.OperatingSystems.FirstOrDefault(o => o.Architecture == architecture
                 && o.MajorVersion == version.Major.ToString() && o.MinorVersion == version.Minor.ToString());
