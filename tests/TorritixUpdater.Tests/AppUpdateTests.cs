@@ -12,6 +12,11 @@ namespace Torritix.Updater.Tests
 
         public AppUpdateTests()
         {
+            ServeCatalogs();
+        }
+
+        internal static void ServeCatalogs()
+        {
             string os = "W764," + MiscUtils.GetTorritixOsVersion();
             TestServer.Instance.Add(Catalogs + "xps.xml", Catalog(App("TOOL", "Torritix Tool", "1.2", os) + App("OLD", "Old Tool", "9.0", "WXPH")));
             TestServer.Instance.Add(Catalogs + "Default.xml", Catalog(App("TOOL", "Torritix Tool", "1.5", os) + App("HELPER", "Helper", "1.0", os)));

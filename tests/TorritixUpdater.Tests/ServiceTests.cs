@@ -198,6 +198,8 @@ namespace Torritix.Updater.Tests
 
             Assert.Equal("InstalledRebootRequired", app.InstallStatus);
             Assert.Contains("code 2", app.InstallMessage);
+            AppUpdateTests.ServeCatalogs();
+            UiTorritixUpdateAppsWcfSession.OnCheckForNewUpdates("clientS", "XPS 13 9343", "us", "tool", "", "W764");
             endpoint.Dispose();
         }
 

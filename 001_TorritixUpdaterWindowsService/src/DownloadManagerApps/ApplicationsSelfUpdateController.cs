@@ -21,9 +21,9 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
             _downloadManager = new ApplicationsDownloadManager();
             UiTorritixUpdateAppsWcfSession.OnInitialize = OnInitialize;
             UiTorritixUpdateAppsWcfSession.OnCheckForAllUpdates = (id, productId) =>
-                UiTorritixUpdateAppsWcfSession.AllAppUpdates(id, _updatesManager.CheckForAllUpdates(productId));
+                UiTorritixUpdateAppsWcfSession.AllAppUpdates(id, Check(() => _updatesManager.CheckForAllUpdates(productId)));
             UiTorritixUpdateAppsWcfSession.OnCheckForNewUpdates = (id, productId, region, appId, appVersion, osVersion) =>
-                UiTorritixUpdateAppsWcfSession.NewAppUpdates(id, _updatesManager.CheckForNewUpdates(productId, region, appId, appVersion, osVersion));
+                UiTorritixUpdateAppsWcfSession.NewAppUpdates(id, Check(() => _updatesManager.CheckForNewUpdates(productId, region, appId, appVersion, osVersion)));
             UiTorritixUpdateAppsWcfSession.OnDownloadUpdatesAsync = OnDownloadUpdates;
             UiTorritixUpdateAppsWcfSession.OnInstallUpdatesAsync = OnInstallUpdates;
             UiTorritixUpdateAppsWcfSession.OnSetAutoAppUpdate = (id, turnOn) => RegistryHelper.SaveSetting(AppConstants.ConfigKey.AutoUpdateApps, turnOn ? 1 : 0);
@@ -54,6 +54,20 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
             Log.InfoFormat("Application {0} connected; key {1}.", uniqueID, accepted ? "accepted" : "refused");
             UiTorritixUpdateAppsWcfSession.InitializeComplete(uniqueID, accepted);
             return accepted;
+        }
+
+        /// The check's answer; null, as for no updates, when the check fails.
+        private static ApplicationManifestContract Check(Func<ApplicationManifestContract> check)
+        {
+            try
+            {
+                return check();
+            }
+            catch (Exception ex)
+            {
+                Log.Error("Error checking for application updates", ex);
+                return null;
+            }
         }
 
         private void OnDownloadUpdates(string uniqueID, ApplicationManifestContract applications)
