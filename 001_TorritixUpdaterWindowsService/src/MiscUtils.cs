@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Management;
 using System.Text.RegularExpressions;
+using System.Threading;
 using log4net;
 using Microsoft.Win32;
 
@@ -11,15 +12,21 @@ namespace Torritix.Updater.WindowsService
     {
         private static readonly ILog Log = Core.Logging.GetWinServiceLogger();
 
-        /// The running Windows' OS code as the catalogs write it (e.g. W764), from the version that the
-        /// device scan reads (WMI Win32_OperatingSystem); empty when WMI fails or the map has none.
+        /// The version that the device scan reads (WMI Win32_OperatingSystem), queried once it succeeds.
+        private static readonly Lazy<Version> WindowsVersion = new Lazy<Version>(() =>
+        {
+            using (var searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT Version FROM Win32_OperatingSystem"))
+                return searcher.Get().Cast<ManagementObject>().Select(x => new Version(x["Version"].ToString())).First();
+        }, LazyThreadSafetyMode.PublicationOnly);
+
+        /// The running Windows' OS code as the catalogs write it (e.g. W764); empty when WMI fails or
+        /// the map has none.
         public static string GetTorritixOsVersion()
         {
             Version version;
             try
             {
-                using (var searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT Version FROM Win32_OperatingSystem"))
-                    version = searcher.Get().Cast<ManagementObject>().Select(x => new Version(x["Version"].ToString())).First();
+                version = WindowsVersion.Value;
             }
             catch (Exception ex)
             {
