@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Management;
 using System.Xml.Serialization;
@@ -54,6 +55,7 @@ namespace Torritix.Updater.WindowsService
                                     {
                                         Log.InfoFormat("Found update needed for app: {0}", pnpApp.display);
                                         updateApps.Add(pnpApp);
+                                        break;
                                          }
                                     else
                                         Log.InfoFormat("Already attempted to install app: {0}  from file: {1}", pnpApp.display, pnpApp.RemoteFilePath);
@@ -139,6 +141,7 @@ namespace Torritix.Updater.WindowsService
 
                                     foreach (PnpDevice.PciInfo scannedPciInfo in scannedPnpDevice.pciInfo)
                                     {
+                                        if (String.IsNullOrEmpty(scannedPciInfo.vendorId)) continue;
                                         if ((scannedPciInfo.vendorId[0] == '*' || scannedPciInfo.vendorId.ToUpper().StartsWith("ACPI")) &&
                                             (catalogPciInfo.vendorId[0] == '*' || catalogPciInfo.vendorId.ToUpper().StartsWith("ACPI")))
                                         {
@@ -378,7 +381,7 @@ namespace Torritix.Updater.WindowsService
         private ProductDevice CheckIfUpdateNeeded(List<ProductDevice> devices)
         {
             bool checkReleaseDate = false;
-            ProductDevice latestDriver = new ProductDevice();
+            ProductDevice latestDriver = null;
             Version latestVersion = new Version("0.0.0.0");
             foreach (ProductDevice device in devices)
             {
@@ -430,12 +433,12 @@ namespace Torritix.Updater.WindowsService
             {
                 try
                 {
-                    DateTime latestDateTime = Convert.ToDateTime("6/21/2010 12:00:00 AM");
-                    ProductDevice latestDateTimeUpdate = new ProductDevice();
+                    DateTime latestDateTime = Convert.ToDateTime("6/21/2010 12:00:00 AM", CultureInfo.InvariantCulture);
+                    ProductDevice latestDateTimeUpdate = null;
                     foreach (ProductDevice device in devices)
                     {
                         var dev = device;
-                        DateTime catDate = Convert.ToDateTime(dev.PnpDevice.releaseDate);
+                        DateTime catDate = Convert.ToDateTime(dev.PnpDevice.releaseDate, CultureInfo.InvariantCulture);
                         if (catDate > latestDateTime)
                         {
                             latestDateTime = catDate;
@@ -446,13 +449,13 @@ namespace Torritix.Updater.WindowsService
                     {
 
                         DateTime scanDate = ManagementDateTimeConverter.ToDateTime(latestDateTimeUpdate.ScannedPnpDevice.releaseDate);
-                        DateTime catDate = Convert.ToDateTime(latestDateTimeUpdate.PnpDevice.releaseDate);
+                        DateTime catDate = Convert.ToDateTime(latestDateTimeUpdate.PnpDevice.releaseDate, CultureInfo.InvariantCulture);
 
                         Log.InfoFormat("Possible problem with rev numbers - scanned rev: {0}, catalog rev: {1}", latestDateTimeUpdate.scannedVersion, latestDateTimeUpdate.PnpDevice.driverVersion);
                         Log.InfoFormat("   Checking release dates - scanned rel date: {0}, catalog rel date: {1}", scanDate.ToLongDateString(), catDate.ToLongDateString());
 
                         // Do not compare too old date; let it update
-                        var latestDefaultWindowsDate = Convert.ToDateTime("6/21/2010 12:00:00 AM");
+                        var latestDefaultWindowsDate = Convert.ToDateTime("6/21/2010 12:00:00 AM", CultureInfo.InvariantCulture);
                         if (scanDate > latestDefaultWindowsDate && catDate > latestDefaultWindowsDate)
                         {
                             if (catDate > scanDate) return latestDateTimeUpdate; //scanned release date is older than catalog release date
@@ -491,8 +494,7 @@ namespace Torritix.Updater.WindowsService
                 while (driverList.Count > 0)
                 {
 
-                    PnpDevice maxCatalogPositionDriver = new PnpDevice();
-                    maxCatalogPositionDriver.catalogPosition = 0;
+                    PnpDevice maxCatalogPositionDriver = driverList[0];
                     foreach (PnpDevice driver in driverList)
                     {
                         if (driver.catalogPosition > maxCatalogPositionDriver.catalogPosition) maxCatalogPositionDriver = driver;
@@ -563,6 +565,9 @@ namespace Torritix.Updater.WindowsService
                         if (installed.IsLessThan(ApplicationVersion))
                         {
                             Log.InfoFormat("Found update needed for app code: {0} from version {1} to version {2} ", ApplicationCode, appKeyVersion, ApplicationVersion);
+                            instAppDate.Close();
+                            if (uninstallKeyRegular != null) uninstallKeyRegular.Close();
+                            if (uninstallKeyWow6432 != null) uninstallKeyWow6432.Close();
                             return true;
                         }
                         instAppDate.Close();

@@ -117,7 +117,7 @@ namespace Torritix.Updater.WindowsService
                     var weight = 4;
                     //Find the most likely names
                     var modelNumber = "";
-                    if (biosName.ToUpper()[0] == 'M' || biosName.ToUpper().Contains("AURORA"))
+                    if ((biosName.ToUpper()[0] == 'M' || biosName.ToUpper().Contains("AURORA")) && biosName.ToUpper().IndexOf('R') >= 0)
                     {
                         biosStrings = new string[2];
                         biosStrings[0] = biosName.ToUpper().Substring(0, biosName.ToUpper().IndexOf('R'));
@@ -158,7 +158,7 @@ namespace Torritix.Updater.WindowsService
                              var foundWeight = 0;
 
                             //Weight the Model Number
-                            if (name.Contains(modelNumber))
+                            if (modelNumber != "" && name.Contains(modelNumber))
                                 foundWeight = 4;
 
                             //Weight any other relevant text
@@ -231,7 +231,7 @@ namespace Torritix.Updater.WindowsService
                     }
 
 
-                    using (GZipStream gz = new GZipStream(s, CompressionMode.Decompress, true))
+                    using (GZipStream gz = new GZipStream(s, CompressionMode.Decompress))
                         doc.Load(gz);
                 }
                 try
@@ -396,9 +396,8 @@ namespace Torritix.Updater.WindowsService
                         
 
 
-				var gz = new GZipStream(s, CompressionMode.Decompress);
-				doc.Load(gz);
-				gz.Close();
+				using (var gz = new GZipStream(s, CompressionMode.Decompress))
+					doc.Load(gz);
 				}
                 try
                 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
+using System.Threading;
 using Microsoft.Win32;
 using Torritix.Updater.Core;
 using Torritix.Updater.Core.Drivers.Models;
@@ -53,6 +54,7 @@ namespace Torritix.Updater.Tests
             var adapter = new ProductDevicesDataAdapter();
             Assert.Equal("XPS9343", adapter.GetProductCandidate("XPS 13 9343"));
             Assert.Equal("", adapter.GetProductCandidate("Unknown Box"));
+            Assert.Equal("XPS9343", adapter.GetProductCandidate("Mini 9343"));
         }
 
         [Fact]
@@ -67,7 +69,8 @@ namespace Torritix.Updater.Tests
             PnpDevice.PciInfo pci = drivers[0].pciInfo.Single();
             Assert.Equal(new[] { "8086", "1234", "5678", "1028" }, new[] { pci.vendorId, pci.deviceId, pci.subDeviceId, pci.subVendorId });
 
-            List<PnpDevice> updates = new Drivers().Map(Scan("W764", Scanned("10EC", "8168", null, null, "1.5"), Scanned("8086", "1234", "5678", "1028", "9.0.0.0")), drivers);
+            DeviceDrivers scan = Scan("W764", Scanned("10EC", "8168", null, null, "1.5"), Scanned("8086", "1234", "5678", "1028", "9.0.0.0"));
+            List<PnpDevice> updates = new Drivers().Map(scan, drivers);
 
             Assert.Equal(new[] { "AUD01", "NET01" }, updates.Select(d => d.packageID));
             Assert.Equal(Dups + "FOLDER1/Audio_AUD01.exe", updates[0].DownloadUrl);
@@ -76,6 +79,13 @@ namespace Torritix.Updater.Tests
 
             RegistryHelper.SaveSetting(AppConstants.ConfigKey.Criticality, 1);
             Assert.Equal(new[] { "AUD01" }, adapter.GetDevicesFromCatalog("XPS9343", devices).Select(d => d.packageID));
+
+            drivers.ForEach(d => d.catalogPosition = 0);
+            List<PnpDevice> atPositionZero = null;
+            var map = new Thread(() => atPositionZero = new Drivers().Map(scan, drivers)) { IsBackground = true };
+            map.Start();
+            Assert.True(map.Join(60000), "the drivers at catalog position 0 are put in order");
+            Assert.Equal(2, atPositionZero.Count);
         }
 
         [Theory]
@@ -93,6 +103,21 @@ namespace Torritix.Updater.Tests
             List<PnpDevice> updates = new Drivers().Map(Scan("W764", Scanned("8086", "1234", "5678", "1028", scannedVersion)), new List<PnpDevice> { audio });
 
             Assert.Equal(offered ? new[] { "AUD01" } : new string[0], updates.Select(d => d.packageID));
+        }
+
+        /// Without a valid catalog version the release dates are compared: a catalog date older than
+        /// the cut-off, or a scanned date that is not a WMI date (the scan's default), offers nothing.
+        [Theory]
+        [InlineData("1/1/2009")]
+        [InlineData("1/2/2026")]
+        public void ADriverWithoutAVersionIsNotOfferedWhenTheReleaseDatesCannotBeCompared(string released)
+        {
+            PnpDevice audio = Catalog("AUD01", "", "W764", "FOLDER1/Audio_AUD01.exe", new PnpDevice.PciInfo { vendorId = "8086", deviceId = "1234", subDeviceId = "5678", subVendorId = "1028", driverVersion = "" });
+            audio.releaseDate = released;
+            PnpDevice scanned = Scanned("8086", "1234", "5678", "1028", "9.0.0.0");
+            scanned.releaseDate = "5/19/2011";
+
+            Assert.Empty(new Drivers().Map(Scan("W764", scanned), new List<PnpDevice> { audio }));
         }
 
         [Fact]

@@ -100,7 +100,7 @@ namespace Torritix.Updater.WindowsService.Scanning
                             uint regDataType;
                             byte[] pnpByte = new byte[strBufferMaxSize];
                             IntPtr devices = Core.Win32Helper.SetupDiGetClassDevs(IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 0x00000006);
-                            if (devices.ToInt32() != -1)
+                            if (devices.ToInt64() != -1)
                             {
                                 Core.Win32Helper.SP_DEVINFO_DATA DevInfoData = new Core.Win32Helper.SP_DEVINFO_DATA();
                                 DevInfoData.cbSize = (uint)Marshal.SizeOf(DevInfoData);
@@ -188,6 +188,7 @@ namespace Torritix.Updater.WindowsService.Scanning
                                     }
                                     MyCounter++;
                                 }
+                                Core.Win32Helper.SetupDiDestroyDeviceInfoList(devices);
                             }
                         }
                         catch {} 
@@ -251,7 +252,10 @@ namespace Torritix.Updater.WindowsService.Scanning
                 if (result == 0)
                     result = Core.Win32Helper.CDCI_Connect(cdciDevicehandle);
                 if (result != 0)
+                {
+                    Core.Win32Helper.CDCI_Uninitialize(cdciDevicehandle);
                     return false;
+                }
 
                 Core.Win32Helper.CDCI_PowerOff(cdciDevicehandle, 0, 3000);
                 System.Threading.Thread.Sleep(500);
@@ -341,6 +345,8 @@ namespace Torritix.Updater.WindowsService.Scanning
                         break;
                     }
                 }
+
+                if (buffer[5] != 0x01) { return false; }
 
                 //Get the package rat id
                 length = 3;
