@@ -33,6 +33,24 @@ namespace Torritix.Updater.Tests
         }
 
         [Fact]
+        public void AMissingDefaultCatalogFailsTheCheckAndOneWithoutAProductLeavesTheProductsApps()
+        {
+            try
+            {
+                lock (TestServer.Instance.Files)
+                    TestServer.Instance.Files.Remove(Catalogs + "Default.xml");
+                Assert.Null(ApplicationsUpdatesRepository.GetProductUpdates("xps"));
+
+                TestServer.Instance.Add(Catalogs + "Default.xml", "<Catalog />");
+                Assert.Equal(new[] { "TOOL 1.2" }, ApplicationsUpdatesRepository.GetProductUpdates("xps").Applications.Select(a => a.ApplicationId + " " + a.ApplicationVersion));
+            }
+            finally
+            {
+                ServeCatalogs();
+            }
+        }
+
+        [Fact]
         public void NewUpdatesAreThoseNewerThanTheCallersVersion()
         {
             var manager = new ApplicationsUpdatesManager();
@@ -46,21 +64,28 @@ namespace Torritix.Updater.Tests
         [Fact]
         public void AnInstalledAppNeedsTheUpdateOnlyWhenItsVersionIsOlder()
         {
-            string key = cynovan.ConfigKey.uninstall64RegKey + @"\torritixtooltest";
+            string key = cynovan.ConfigKey.uninstall64RegKey + @"\torritixtooltest", key32 = cynovan.ConfigKey.uninstall32RegKey + @"\torritixhelpertest";
             using (RegistryKey entry = Registry.LocalMachine.CreateSubKey(key))
             {
                 entry.SetValue("DisplayName", "Torritix Tool");
                 entry.SetValue("DisplayVersion", "1.2");
             }
+            using (RegistryKey entry = Registry.LocalMachine.CreateSubKey(key32))
+            {
+                entry.SetValue("DisplayName", "Torritix Helper");
+                entry.SetValue("DisplayVersion", "1.0");
+            }
             try
             {
                 Assert.True(ApplicationsUpdatesRepository.checkAppNeedsUpdate("Torritix Tool", "1.5"));
+                Assert.True(ApplicationsUpdatesRepository.checkAppNeedsUpdate("Torritix Helper", "2.0"));
                 Assert.False(ApplicationsUpdatesRepository.checkAppNeedsUpdate("Torritix Tool", "1.2.0.0"));
                 Assert.False(ApplicationsUpdatesRepository.checkAppNeedsUpdate("Not Installed", "1.5"));
             }
             finally
             {
                 Registry.LocalMachine.DeleteSubKeyTree(key);
+                Registry.LocalMachine.DeleteSubKeyTree(key32);
             }
         }
 
@@ -70,6 +95,8 @@ namespace Torritix.Updater.Tests
             Assert.True(new AppsVersion("1.9").IsLessThan("1.10"));
             Assert.True(new AppsVersion("2.0.1").IsGreaterThan("2.0.0.9"));
             Assert.True(new AppsVersion("3.1").IsEqual("3.1.0.0"));
+            Assert.True(new AppsVersion("1.0").IsLessThan("2"));
+            Assert.True(new AppsVersion("1.2").IsLessThan("1.3b"));
         }
 
         private static string Catalog(string applications)

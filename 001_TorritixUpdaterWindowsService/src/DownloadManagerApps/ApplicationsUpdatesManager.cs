@@ -138,7 +138,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
             else if (newProductName.Contains("VENUE")) newProductName = "VENUEPRO";
             else if (newProductName.Contains("INSPIRON")) newProductName = "INSPIRON";
 
-            return String.IsNullOrEmpty(newProductName) ? productName : newProductName;
+            return String.IsNullOrEmpty(newProductName) ? string.Empty : newProductName;
         }
 
         /// <summary>
@@ -151,11 +151,12 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
 
             try
             {
-                ManagementClass mc = new ManagementClass("Win32_ComputerSystemProduct");
-                ManagementObjectCollection moc = mc.GetInstances();
+                using (ManagementClass mc = new ManagementClass("Win32_ComputerSystemProduct"))
+                using (ManagementObjectCollection moc = mc.GetInstances())
                 foreach (ManagementObject mo in moc)
                 {
                     ProductName = mo["Name"].ToString();
+                    mo.Dispose();
                     break;
                 }
             }

@@ -40,6 +40,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
                     XmlDocument xml = new XmlDocument();
                     xml.XmlResolver = null;
                     xml.Load(rawDataStream);
+                    rawDataStream.Close();
                     manifest = AdaptIntoAppManifest(xml);
 
                  catalogURL = String.Format(cynovan.File.CatalogUri, "Default");
@@ -49,6 +50,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
                     xml = new XmlDocument();
                     xml.XmlResolver = null;
                     xml.Load(rawDataStream);
+                    rawDataStream.Close();
                     defaultManifest = AdaptIntoAppManifest(xml);
 
 
@@ -56,6 +58,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
                     else if (manifest == null && defaultManifest == null) return null;
 
                 //merge manifests
+                    if (defaultManifest != null)
                     foreach (ApplicationContract item in  defaultManifest.Applications)
                         {
                             var tmp = item;
@@ -127,6 +130,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
             catch (Exception e)
             {
                 Log.ErrorFormat("Error with catalog of platform catalogs: {0}", e.Message);
+                manifest = null;
             }
             return manifest;
         }
@@ -231,7 +235,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
                 for (int i = 0; i < 2; i++)
                 {
                     key = null;
-                    if (i == 0) { if (uninstallKey64 != null) key = uninstallKey64; else if (uninstallKey32 != null) key = uninstallKey32; }
+                    key = i == 0 ? uninstallKey64 : uninstallKey32;
                 
                         if (key == null)
                             continue;
@@ -245,7 +249,10 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
                             DisplayName = (string)subKey.GetValue("_DisplayName");
 
                         if (DisplayName == null)
+                        {
+                            subKey.Close();
                             continue;
+                        }
 
                         if (DisplayName.ToLower() == ApplicationName.ToLower())
                         {
@@ -256,6 +263,9 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
                             if (AppVersion.IsLessThan(ApplicationVersion))
                             {
                                 Log.InfoFormat("Found update needed for app: {0} from version {1} to version {2} ", ApplicationName, displayVersion, ApplicationVersion);
+                                subKey.Close();
+                                if (uninstallKey64 != null) uninstallKey64.Close();
+                                if (uninstallKey32 != null) uninstallKey32.Close();
                                 return true;
                             }
 

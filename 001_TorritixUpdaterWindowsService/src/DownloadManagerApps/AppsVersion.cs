@@ -128,8 +128,8 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
             if (string.IsNullOrEmpty(versionString1)) versionString1 = "0.0.0.0";
             if (string.IsNullOrEmpty(versionString2)) versionString2 = "0.0.0.0";
 
-            Version thisPluginVersion = new Version(versionString1);
-            Version foundPluginVersion = new Version(versionString2);
+            Scanning.Version thisPluginVersion = new Scanning.Version(versionString1);
+            Scanning.Version foundPluginVersion = new Scanning.Version(versionString2);
             int result = thisPluginVersion.CompareTo(foundPluginVersion);
             Log.DebugFormat(" Version String {0} compared to {1} = compare value({2})", versionString1, versionString2, result.ToString());
             return result;
