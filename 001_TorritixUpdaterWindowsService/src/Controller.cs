@@ -681,7 +681,7 @@ namespace Torritix.Updater.WindowsService
         {
             AppStateData.DownloadsCompleted += 1;
             var pnpDevice = iDownload.LinkedPnpDevice;
-            pnpDevice.status = UpdateStatus.Downloaded;
+            pnpDevice.status = iDownload.State == GenericDownloadState.Error ? UpdateStatus.Failed : UpdateStatus.Downloaded;
             //get a reference to ref AppState
             var appState = AppStateData;
             foreach (var upd in AppStateData.Updates)
@@ -767,8 +767,8 @@ namespace Torritix.Updater.WindowsService
                     break;
                 }
             }
-            pnpDevice.Installed = true;
-            pnpDevice.status = UpdateStatus.Installed;
+            pnpDevice.Installed = arg.Installed;
+            if (arg.Installed) pnpDevice.status = UpdateStatus.Installed;
             AppStateData = tmpAppState;
             State.Default.Save();
 
@@ -845,7 +845,7 @@ namespace Torritix.Updater.WindowsService
                 if(!_lastStatusUpdateTime.HasValue)
                     _lastStatusUpdateTime = DateTime.Now;
 
-                if (DateTime.Now.Subtract(_lastStatusUpdateTime.Value).Seconds > 30)
+                if (DateTime.Now.Subtract(_lastStatusUpdateTime.Value).TotalSeconds > 30)
                 {
                     var percentage = Convert.ToInt32(100 * Convert.ToDecimal(bytesDownloaded) / Convert.ToDecimal(bytesTotal));
                     Log.InfoFormat("PID:{0} is {1}% downloaded [{2}].", pnpDevice.packageID, percentage, state);

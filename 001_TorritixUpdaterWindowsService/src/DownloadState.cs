@@ -64,24 +64,23 @@ namespace Torritix.Updater.WindowsService
 		/// <param name="reader">Xml reader.</param>
 		public void ReadXml(System.Xml.XmlReader reader)
 		{
-			// Any exception from reading or parsing is caught and discarded, so no error reaches
-			// the caller. Properties set before the failure keep their values, and the rest stay
-			// at their defaults.
+			// Any exception from reading or parsing reaches the caller.
 			try
 			{
 				// When Read returns false, nothing is parsed and all three properties keep their
 				// defaults.
 				if (reader.Read())
 				{
-					reader.ReadStartElement("DownloadState");
 					State = (DownloadManagerImpl.GenericDownloadState)Enum.Parse(typeof(DownloadManagerImpl.GenericDownloadState), reader.GetAttribute("state"));
 					BytesTransferred = ulong.Parse(reader.GetAttribute("trnsf"));
 					BytesTotal = ulong.Parse(reader.GetAttribute("total"));
+					reader.ReadStartElement("DownloadState");
 					reader.ReadEndElement();
 				}
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 		}
 		/// <summary>

@@ -3,6 +3,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using System.Xml.Serialization;
 using Torritix.Updater.Core;
 using Torritix.Updater.WindowsService;
 using Torritix.Updater.WindowsService.DownloadManagerApps;
@@ -45,8 +47,7 @@ namespace Torritix.Updater.Tests
                 Assert.Equal(GenericDownloadState.Acknowledged, item.State);
                 Assert.Equal(14UL, item.BytesTransferred);
                 Assert.Equal("driver package", File.ReadAllText(good.LocalDestinationFile));
-                IDownloadObject failed = State.Default.Downloads.WorkingList.Single(d => d.PId == "MISS1");
-                Assert.Equal(GenericDownloadState.Cancelled, failed.State);
+                Assert.True(State.Default.Downloads.CanAdd(missing));
             }
             finally
             {
@@ -82,6 +83,44 @@ namespace Torritix.Updater.Tests
             Assert.Throws<ArgumentException>(() => downloads.DownloadApplication("clientA", outside));
         }
 
+        [Fact]
+        public void ApplicationDownloadsAreReportedToEachClientOnceAllHaveTransferred()
+        {
+            cynovan.File.DownloadsPath = Helpers.NewTempDir();
+            const string apps = "http://updates.example/Applications/downloads/apps/";
+            foreach (string name in new[] { "t1", "t2", "u1" })
+                _server.Add(apps + name + ".exe", name);
+            var downloads = new ApplicationsDownloadManager();
+            AppsClient clientT = new AppsClient(), clientU = new AppsClient();
+            var sessions = new[] { clientT.Connect("clientT"), clientU.Connect("clientU") };
+            _server.HeldUrl = apps + "t2.exe";
+            _server.Gate.Reset();
+            try
+            {
+                ApplicationContract t1 = App("T1", "apps/t1.exe");
+                downloads.DownloadApplication("clientT", t1);
+                downloads.DownloadApplication("clientT", App("T2", "apps/t2.exe"));
+                downloads.DownloadApplication("clientU", App("U1", "apps/u1.exe"));
+                Helpers.WaitFor(() => downloads.GetAllDownloadJobsForWCFClient("clientU").All(j => j.Status == "BG_JOB_STATE_TRANSFERRED")
+                    && downloads.GetAllDownloadJobsForWCFClient("clientT").Count(j => j.Status != "BG_JOB_STATE_TRANSFERRED") == 1, "t1 and u1");
+                _server.Gate.Set();
+
+                List<ApplicationDownloadJobContract> reportT, reportU;
+                Assert.True(clientT.Statuses.TryTake(out reportT, 60000));
+                Assert.True(clientU.Statuses.TryTake(out reportU, 60000));
+                Assert.Equal(new[] { "t1.exe", "t2.exe" }, reportT.Select(j => Path.GetFileName(j.Files[0].SourcePath)).OrderBy(f => f));
+                Assert.Equal(new[] { "u1.exe" }, reportU.Select(j => Path.GetFileName(j.Files[0].SourcePath)));
+                Helpers.WaitFor(() => File.Exists(t1.DownloadFilepath), "t1's file");
+            }
+            finally
+            {
+                _server.HeldUrl = null;
+                _server.Gate.Set();
+                foreach (var session in sessions)
+                    session.Dispose();
+            }
+        }
+
         internal static ApplicationContract App(string id, string file)
         {
             return new ApplicationContract { ApplicationId = id, ApplicationName = id, ApplicationVersion = "2.0", GlobalID = id,
@@ -112,6 +151,13 @@ namespace Torritix.Updater.Tests
                 State.Default.Downloads.AddRecoveredItems(new List<IDownloadObject> { recovered });
                 Assert.Equal("SAVE1", recovered.LinkedPnpDevice.packageID);
                 Assert.Equal(device.DownloadUrl, recovered.LinkedPnpDevice.DownloadUrl);
+
+                var serializer = new XmlSerializer(typeof(DownloadListWrapper[]));
+                var written = new StringWriter();
+                serializer.Serialize(written, new[] { downloads, downloads });
+                var rewritten = new StringWriter();
+                serializer.Serialize(rewritten, serializer.Deserialize(new StringReader(written.ToString())));
+                Assert.Equal(2, Regex.Matches(rewritten.ToString(), "<_pnpDeviceMap>").Count);
             }
             finally
             {

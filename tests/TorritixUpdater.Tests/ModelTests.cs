@@ -5,6 +5,8 @@ using System.Runtime.Serialization;
 using System.Xml.Serialization;
 using Torritix.Updater.Core;
 using Torritix.Updater.Core.WCF;
+using Torritix.Updater.WindowsService;
+using Torritix.Updater.WindowsService.DownloadManagerImpl;
 using Xunit;
 using PnpDevice = Torritix.Updater.Core.Drivers.Models.DeviceDrivers.PnpDevice;
 
@@ -68,6 +70,18 @@ namespace Torritix.Updater.Tests
             Assert.Equal(Path.Combine("/downloads", "apps", "setup.exe"), app.LocalDestinationFile);
         }
 
+        [Fact]
+        public void ADownloadStateReadsBackWhatItWritesAndRefusesWhatItCannotRead()
+        {
+            DownloadState copy = ViaXml(new DownloadState(GenericDownloadState.Transferring, 5, 10));
+
+            Assert.Equal(GenericDownloadState.Transferring, copy.State);
+            Assert.Equal(5UL, copy.BytesTransferred);
+            Assert.Equal(10UL, copy.BytesTotal);
+            Assert.Throws<InvalidOperationException>(() => new XmlSerializer(typeof(DownloadState))
+                .Deserialize(new StringReader("<DownloadState><DownloadState state=\"Unknown\" trnsf=\"5\" total=\"10\" /></DownloadState>")));
+        }
+
         private static T ViaDataContract<T>(T value)
         {
             var serializer = new DataContractSerializer(typeof(T));
@@ -77,7 +91,7 @@ namespace Torritix.Updater.Tests
             return (T)serializer.ReadObject(stream);
         }
 
-        private static T ViaXml<T>(T value)
+        internal static T ViaXml<T>(T value)
         {
             var serializer = new XmlSerializer(typeof(T));
             var writer = new StringWriter();

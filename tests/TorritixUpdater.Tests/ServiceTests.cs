@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
 using Torritix.Updater.Core;
 using Torritix.Updater.Core.Drivers.Models;
 using Torritix.Updater.Core.WCF;
@@ -200,7 +201,12 @@ namespace Torritix.Updater.Tests
             Assert.Contains("code 2", app.InstallMessage);
             AppUpdateTests.ServeCatalogs();
             UiTorritixUpdateAppsWcfSession.OnCheckForNewUpdates("clientS", "XPS 13 9343", "us", "tool", "", "W764");
+            new AppsClient { Fails = true }.Connect("clientF");
+            var listening = new AppsClient();
+            UiTorritixUpdateAppsWcfSession session = listening.Connect("clientL");
             endpoint.Dispose();
+            session.Dispose();
+            Assert.True(listening.ShutdownSeen);
         }
 
         [Fact]
@@ -228,5 +234,42 @@ namespace Torritix.Updater.Tests
             Assert.Contains("at System.ServiceModel.Channels.CommunicationObject.Open", text);
             Assert.Contains("Controller did not initialize; stopping the service.", text);
         }
+    }
+
+    /// A program connected to the applications endpoint, as the WCF host joins its session.
+    internal class AppsClient : ITorritixUpdateAppsWcfSessionCallbacks
+    {
+        public readonly BlockingCollection<List<ApplicationDownloadJobContract>> Statuses = new BlockingCollection<List<ApplicationDownloadJobContract>>();
+        public bool Fails;
+        public bool ShutdownSeen;
+
+        public UiTorritixUpdateAppsWcfSession Connect(string uniqueId)
+        {
+            const BindingFlags fields = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+            Type type = typeof(UiTorritixUpdateAppsWcfSession);
+            var session = (UiTorritixUpdateAppsWcfSession)FormatterServices.GetUninitializedObject(type);
+            type.GetField("_callbackChanel", fields).SetValue(session, this);
+            type.GetField("uniqueId", fields).SetValue(session, uniqueId);
+            lock (type.GetField("ClientsSync", fields).GetValue(null))
+                ((List<UiTorritixUpdateAppsWcfSession>)type.GetField("Clients", fields).GetValue(null)).Add(session);
+            return session;
+        }
+
+        public void ServiceShuttingDown()
+        {
+            if (Fails)
+                throw new InvalidOperationException("The client has gone.");
+            ShutdownSeen = true;
+        }
+
+        public void DownloadUpdatesStatus(List<ApplicationDownloadJobContract> appUpdates)
+        {
+            Statuses.Add(appUpdates);
+        }
+
+        public void AllAppUpdates(ApplicationManifestContract appUpdates) { }
+        public void NewAppUpdates(ApplicationManifestContract appUpdates) { }
+        public void InstallUpdatesDone(ApplicationManifestContract appUpdates) { }
+        public void InitializeComplete(bool successful) { }
     }
 }

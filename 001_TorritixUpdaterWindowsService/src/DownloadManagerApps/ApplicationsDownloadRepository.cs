@@ -374,24 +374,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
                 var typeTemp = new BG_JOB_STATE();
                 job.Value.GetState(ref typeTemp);
 
-                if (typeTemp == BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED)
-                {
-                    try
-                    {
-                        var displayName = "";
-                        job.Value.GetDisplayName(out displayName);
-                        Log.DebugFormat("Attempting to complete(acknowledge) tranferrerd job {0} ", displayName);
-
-                        job.Value.Complete();
-                    }
-                    catch (FileNotFoundException ex)
-                    {
-                        Log.ErrorFormat("FileNotFoundError({0}) STACK({1})", ex.Message, ex.StackTrace);
-
-                        //Ignore
-                    }
-                }
-                else
+                if (typeTemp != BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED)
                 {
                     allDownloadsDone = false;
                     break;
@@ -543,8 +526,9 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
                 }
                 foreach (var appDowloadId in applicationsInDownload)
                 {
-                    UiTorritixUpdateAppsWcfSession.DownloadUpdatesStatus(appDowloadId, AdaptDownloadJobs(jobs));
+                    UiTorritixUpdateAppsWcfSession.DownloadUpdatesStatus(appDowloadId, GetAllDownloadJobsForWCFClient(appDowloadId));
                 }
+                CompleteTransferredJobs();
             }
         }
 

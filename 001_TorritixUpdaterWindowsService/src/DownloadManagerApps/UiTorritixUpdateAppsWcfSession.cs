@@ -166,7 +166,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
 		{
 			lock (ClientsSync)
 			{
-				foreach (UiTorritixUpdateAppsWcfSession client in Clients)
+				foreach (UiTorritixUpdateAppsWcfSession client in Clients.ToArray())
 				{
 					if (client._callbackChanel == null)
 						continue;
@@ -179,7 +179,6 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
 					{
 						Log.Error("Error in client callback (ServiceShuttingDown); disposing of client reference.", e);
 						client.Dispose();
-						break;
 					}
 				}
 			}

@@ -45,6 +45,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerImpl
                     XmlSerializer ds = new XmlSerializer(typeof(SerializableDictionary<Guid, PnpDevice>));
                     _pnpDeviceMap = (SerializableDictionary<Guid, PnpDevice>)ds.Deserialize(reader);
                     reader.ReadEndElement();
+                    reader.ReadEndElement();
                 }
             }
             catch (Exception)

@@ -364,6 +364,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerImpl
 
                 Log.DebugFormat("   Deleting download object..");
                 item.Delete();
+                MasterDownloadList.Remove(item);
 
                 if (_activeTransfers > 0)
                     _activeTransfers--;
@@ -386,7 +387,8 @@ namespace Torritix.Updater.WindowsService.DownloadManagerImpl
                     case GenericDownloadState.Queued:
                     case GenericDownloadState.Connecting:
                     case GenericDownloadState.Transferring:
-                        _activeTransfers--;
+                        if (_activeTransfers > 0)
+                            _activeTransfers--;
                         item.Stop();
                         break;
                     case GenericDownloadState.Pending:
