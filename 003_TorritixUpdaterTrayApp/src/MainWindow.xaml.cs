@@ -81,7 +81,7 @@ namespace Torritix.Updater.TrayApp
         private bool _autoCheckEnabled;
         /// <summary>
         /// Replaced with a new one-shot timer on every call to SetPollingTimer; the auto-check menu
-        /// handler stops it with Change(-1, -1).
+        /// handler stops it with Change(-1, -1) and re-arms it when auto-check is enabled again.
         /// </summary>
         private System.Threading.Timer _pollingTimer;
 
@@ -132,8 +132,8 @@ namespace Torritix.Updater.TrayApp
         private readonly Icon _iconInstalling = GetIcon(new Uri("Resources/dnd_active.ico", UriKind.Relative));
 
         /// <summary>
-        /// Built by UpdateUiState and only copied to the tray icon when a tooltip is about to open,
-        /// so tooltip changes cost nothing until the user hovers.
+        /// Built by UpdateUiState (and ShowRebootToaster) and only copied to the tray icon when a
+        /// tooltip is about to open, so tooltip changes cost nothing until the user hovers.
         /// </summary>
         private string _toolTipText = "Torritix Update";
         /// <summary>
@@ -564,7 +564,7 @@ namespace Torritix.Updater.TrayApp
             {
                 try
                 {
-                    trayIcon.ToolTipText = "Torritix Update" + Environment.NewLine +
+                    trayIcon.ToolTipText = _toolTipText = "Torritix Update" + Environment.NewLine +
                                            string.Format(Strings.ToolTipAppStatusUpToDate,
                                                          TorritixUpdateWcfClient.AppStateData.LastPollingTime.
                                                              ToShortDateString() + Environment.NewLine +
@@ -787,7 +787,6 @@ namespace Torritix.Updater.TrayApp
                 Log.InfoFormat("\t{0}\t{1}\t{2}\t{3}\t{4}", u.Type, u.Name, u.Version, u.Status, u.LocalPath);
 
             Log.InfoFormat("Asking Update service to download all updates.");
-            TorritixUpdateWcfClient.Download(updates);
 
             if (NetworkUtils.NetworkConnectionIsWwan())
                 ShowUpdatesReadyToDownloadToaster(updates);
@@ -923,8 +922,8 @@ namespace Torritix.Updater.TrayApp
         /// <summary>
         /// The menu item is not checkable in XAML, so a click does not flip IsChecked by itself;
         /// the handler reads the old value and flips it. Enabling saves the setting through the
-        /// service and sets the flag that PollingTimerExpired checks; disabling also stops the
-        /// polling timer.
+        /// service, sets the flag that PollingTimerExpired checks and re-arms the polling timer;
+        /// disabling also stops it.
         /// </summary>
         private void SysTrayMenuEnabled_OnClick(object sender, RoutedEventArgs e)
         { 
@@ -937,6 +936,11 @@ namespace Torritix.Updater.TrayApp
                 TorritixUpdateWcfClient.SetAppSetting("AutoCheckEnabled", 1);
                 SysTrayMenuAutoCheck.IsChecked = true;
                 _autoCheckEnabled = true;
+                if (_pollingTimer != null)
+                {
+                    _pollingTimer.Dispose();
+                    SetPollingTimer();
+                }
             }
             else // disable 
             {
@@ -1101,8 +1105,11 @@ namespace Torritix.Updater.TrayApp
             Log.Info("Setting app killer timer...");
             // One-shot timer that forces Environment.Exit(0) after five seconds, so the process
             // ends even if something keeps it running after the window has closed.
-            new System.Threading.Timer(SelfDestruct, null, TimeSpan.FromSeconds(5), TimeSpan.FromMilliseconds(-1));
+            _selfDestructTimer = new System.Threading.Timer(SelfDestruct, null, TimeSpan.FromSeconds(5), TimeSpan.FromMilliseconds(-1));
         }
+
+        /// Held so that the one-shot timer is not collected before it fires.
+        private static System.Threading.Timer _selfDestructTimer;
 
         static void SelfDestruct(object obj)
         {
