@@ -91,7 +91,7 @@ namespace Torritix.Updater.Tests
             return (T)serializer.ReadObject(stream);
         }
 
-        internal static T ViaXml<T>(T value)
+        private static T ViaXml<T>(T value)
         {
             var serializer = new XmlSerializer(typeof(T));
             var writer = new StringWriter();
