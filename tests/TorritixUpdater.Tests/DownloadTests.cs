@@ -93,7 +93,7 @@ namespace Torritix.Updater.Tests
             var downloads = new ApplicationsDownloadManager();
             AppsClient clientT = new AppsClient(), clientU = new AppsClient();
             var sessions = new[] { clientT.Connect("clientT"), clientU.Connect("clientU") };
-            _server.HeldUrl = apps + "t2.exe";
+            _server.HeldUrl = apps;
             _server.Gate.Reset();
             try
             {
@@ -101,9 +101,14 @@ namespace Torritix.Updater.Tests
                 downloads.DownloadApplication("clientT", t1);
                 downloads.DownloadApplication("clientT", App("T2", "apps/t2.exe"));
                 downloads.DownloadApplication("clientU", App("U1", "apps/u1.exe"));
+                Helpers.WaitFor(() => downloads.GetAllDownloadJobsForWCFClient("clientT").Concat(downloads.GetAllDownloadJobsForWCFClient("clientU"))
+                    .Count(j => j.Status == "BG_JOB_STATE_CONNECTING") == 3, "the three requests");
+                var t2 = downloads.GetAllDownloadJobsForWCFClient("clientT").Where(j => j.Files[0].SourcePath.EndsWith("t2.exe")).ToList();
+                downloads.PauseCurrentJobs(t2);
+                _server.Gate.Set();
                 Helpers.WaitFor(() => downloads.GetAllDownloadJobsForWCFClient("clientU").All(j => j.Status == "BG_JOB_STATE_TRANSFERRED")
                     && downloads.GetAllDownloadJobsForWCFClient("clientT").Count(j => j.Status != "BG_JOB_STATE_TRANSFERRED") == 1, "t1 and u1");
-                _server.Gate.Set();
+                downloads.ResumeSuspendedJobs(t2);
 
                 List<ApplicationDownloadJobContract> reportT, reportU;
                 Assert.True(clientT.Statuses.TryTake(out reportT, 60000));

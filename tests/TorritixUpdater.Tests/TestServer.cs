@@ -24,7 +24,7 @@ namespace Torritix.Updater.Tests
         public static readonly TestServer Instance = new TestServer();
 
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
-        /// While closed, a request for HeldUrl waits before it is answered.
+        /// While closed, a request for a URL that starts with HeldUrl waits before it is answered.
         public readonly ManualResetEvent Gate = new ManualResetEvent(true);
         public string HeldUrl;
         private readonly X509Certificate2 _certificate;
@@ -86,7 +86,7 @@ namespace Torritix.Updater.Tests
                         stream = ssl;
                         url = "https://" + url.Split(':')[0] + ReadHeader(stream).Split(' ')[1];
                     }
-                    if (url == HeldUrl)
+                    if (HeldUrl != null && url.StartsWith(HeldUrl))
                         Gate.WaitOne();
                     byte[] body;
                     lock (Files) Files.TryGetValue(url, out body);
