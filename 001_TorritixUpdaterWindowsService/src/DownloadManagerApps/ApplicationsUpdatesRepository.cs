@@ -234,7 +234,6 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
 
                 for (int i = 0; i < 2; i++)
                 {
-                    key = null;
                     key = i == 0 ? uninstallKey64 : uninstallKey32;
                 
                         if (key == null)
