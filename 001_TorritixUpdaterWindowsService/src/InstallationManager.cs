@@ -157,7 +157,7 @@ namespace Torritix.Updater.WindowsService
         /// Runs an installer and waits for it; its exit code is read as a DupReturnCode.
         internal static int Run(string installer, bool silent)
         {
-            string arguments = silent ? cynovan.File.InstallSilentInstallCommandLineSwitch : string.Empty;
+            string arguments = silent ? ApplicationsConstants.File.InstallSilentInstallCommandLineSwitch : string.Empty;
             Log.InfoFormat("Running {0} {1}", installer, arguments);
             try
             {

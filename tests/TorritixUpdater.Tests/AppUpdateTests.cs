@@ -64,7 +64,7 @@ namespace Torritix.Updater.Tests
         [Fact]
         public void AnInstalledAppNeedsTheUpdateOnlyWhenItsVersionIsOlder()
         {
-            string key = cynovan.ConfigKey.uninstall64RegKey + @"\torritixtooltest", key32 = cynovan.ConfigKey.uninstall32RegKey + @"\torritixhelpertest";
+            string key = ApplicationsConstants.ConfigKey.uninstall64RegKey + @"\torritixtooltest", key32 = ApplicationsConstants.ConfigKey.uninstall32RegKey + @"\torritixhelpertest";
             using (RegistryKey entry = Registry.LocalMachine.CreateSubKey(key))
             {
                 entry.SetValue("DisplayName", "Torritix Tool");

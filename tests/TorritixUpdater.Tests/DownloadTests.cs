@@ -58,7 +58,7 @@ namespace Torritix.Updater.Tests
         [Fact]
         public void ApplicationDownloadsAreListedAndCancelledPerClient()
         {
-            cynovan.File.DownloadsPath = Helpers.NewTempDir();
+            ApplicationsConstants.File.DownloadsPath = Helpers.NewTempDir();
             _server.Add("http://updates.example/Applications/downloads/apps/tool.exe", "application");
             var downloads = new ApplicationsDownloadManager();
 
@@ -66,7 +66,7 @@ namespace Torritix.Updater.Tests
             downloads.DownloadApplication("clientA", app);
             Helpers.WaitFor(() => File.Exists(app.DownloadFilepath), "the application's file");
             Assert.Equal("application", File.ReadAllText(app.DownloadFilepath));
-            Assert.StartsWith(cynovan.File.DownloadsPath, app.DownloadFilepath);
+            Assert.StartsWith(ApplicationsConstants.File.DownloadsPath, app.DownloadFilepath);
 
             downloads.DownloadApplication("clientA", App("A1", "apps/a1-missing.exe"));
             downloads.DownloadApplication("clientB", App("B1", "apps/b1-missing.exe"));
@@ -86,7 +86,7 @@ namespace Torritix.Updater.Tests
         [Fact]
         public void ApplicationDownloadsAreReportedToEachClientOnceAllHaveTransferred()
         {
-            cynovan.File.DownloadsPath = Helpers.NewTempDir();
+            ApplicationsConstants.File.DownloadsPath = Helpers.NewTempDir();
             const string apps = "http://updates.example/Applications/downloads/apps/";
             foreach (string name in new[] { "t1", "t2", "u1" })
                 _server.Add(apps + name + ".exe", name);

@@ -187,8 +187,8 @@ namespace Torritix.Updater.Tests
         {
             var endpoint = new ApplicationsSelfUpdateController();
             endpoint.Initialize();
-            cynovan.File.DownloadsPath = Helpers.NewTempDir();
-            _server.Add(cynovan.File.DUPsUri + "apps/app_2.exe", Helpers.Installer());
+            ApplicationsConstants.File.DownloadsPath = Helpers.NewTempDir();
+            _server.Add(ApplicationsConstants.File.DUPsUri + "apps/app_2.exe", Helpers.Installer());
             ApplicationContract app = DownloadTests.App("SELF1", "apps/app_2.exe");
             var manifest = new ApplicationManifestContract();
             manifest.Applications.Add(app);

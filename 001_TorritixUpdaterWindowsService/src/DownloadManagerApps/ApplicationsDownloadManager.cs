@@ -27,7 +27,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
             string customappname;
 
             customappname = FileUtils.CleanDirNameForInvalidChars(applicationid);
-            destinationPath = Path.Combine(cynovan.File.DownloadsPath, customappname + "\\");
+            destinationPath = Path.Combine(ApplicationsConstants.File.DownloadsPath, customappname + "\\");
             destinationPath = Path.Combine(destinationPath, Path.GetFileName(sourceFilename));
             Log.DebugFormat("Derived destination path - {0}", destinationPath);
 
@@ -36,7 +36,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
 
         internal static string EnsureWithinDownloadsPath(string localPath)
         {
-            string baseDir = cynovan.File.DownloadsPath;
+            string baseDir = ApplicationsConstants.File.DownloadsPath;
             string fullBase = Path.GetFullPath(string.IsNullOrEmpty(baseDir) ? "." : baseDir);
             if (!fullBase.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 fullBase += Path.DirectorySeparatorChar;
@@ -109,7 +109,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
                 Directory.CreateDirectory(Path.GetDirectoryName(localFile));
             }
 
-            remoteFile = Path.Combine(cynovan.File.DUPsUri, remoteFile);
+            remoteFile = Path.Combine(ApplicationsConstants.File.DUPsUri, remoteFile);
             jobName = m_repository.StartNewDownload(uniqueID, remoteFile, localFile);
 
             return localFile;

@@ -36,10 +36,10 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
 
             try
             {
-                _host = new ServiceHost(typeof(UiTorritixUpdateAppsWcfSession), new Uri(cynovan.WinSvcPipeBaseUri + cynovan.WinSvcPipeName));
+                _host = new ServiceHost(typeof(UiTorritixUpdateAppsWcfSession), new Uri(ApplicationsConstants.WinSvcPipeBaseUri + ApplicationsConstants.WinSvcPipeName));
                 var reliable = new ReliableSessionBindingElement { Ordered = true, InactivityTimeout = TimeSpan.MaxValue };
                 var binding = new CustomBinding(reliable, new NamedPipeTransportBindingElement()) { ReceiveTimeout = TimeSpan.MaxValue };
-                _host.AddServiceEndpoint(typeof(ITorritixUpdateAppsWcfSession), binding, cynovan.WinSvcEndpointName);
+                _host.AddServiceEndpoint(typeof(ITorritixUpdateAppsWcfSession), binding, ApplicationsConstants.WinSvcEndpointName);
                 _host.Open();
             }
             catch (Exception exc)
@@ -50,7 +50,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
 
         private static bool OnInitialize(string uniqueID, string key)
         {
-            bool accepted = key == cynovan.WcfAuthKey;
+            bool accepted = key == ApplicationsConstants.WcfAuthKey;
             Log.InfoFormat("Application {0} connected; key {1}.", uniqueID, accepted ? "accepted" : "refused");
             UiTorritixUpdateAppsWcfSession.InitializeComplete(uniqueID, accepted);
             return accepted;
@@ -100,9 +100,9 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
                     Log.Error(string.Format("Not installing {0}", app.ApplicationId), ex);
                     exitCode = DupReturnCode.UNSUCCESSFUL;
                 }
-                app.InstallStatus = (exitCode == DupReturnCode.SUCCESSFUL ? cynovan.UpdateStatus.Installed
-                    : exitCode == DupReturnCode.REBOOT_REQUIRED || exitCode == DupReturnCode.REBOOTING_SYSTEM ? cynovan.UpdateStatus.InstalledRebootRequired
-                    : cynovan.UpdateStatus.InstallFailed).ToString();
+                app.InstallStatus = (exitCode == DupReturnCode.SUCCESSFUL ? ApplicationsConstants.UpdateStatus.Installed
+                    : exitCode == DupReturnCode.REBOOT_REQUIRED || exitCode == DupReturnCode.REBOOTING_SYSTEM ? ApplicationsConstants.UpdateStatus.InstalledRebootRequired
+                    : ApplicationsConstants.UpdateStatus.InstallFailed).ToString();
                 app.InstallMessage = string.Format("The installer exited with code {0}.", exitCode);
             }
             UiTorritixUpdateAppsWcfSession.InstallUpdatesDone(uniqueID, applications);

@@ -33,7 +33,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
                 
                 // Read the catalog for the product line of business, then the generic Default catalog,
                 // and merge both.
-                    string catalogURL = String.Format(cynovan.File.CatalogUri, productLineOfBusiness);
+                    string catalogURL = String.Format(ApplicationsConstants.File.CatalogUri, productLineOfBusiness);
                     Log.InfoFormat("Attempting to read product catalog: {0}", catalogURL);
                     rawDataStream = httpClient.OpenRead(FileUtils.DownloadToTempFile(catalogURL));
                     
@@ -43,7 +43,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
                     rawDataStream.Close();
                     manifest = AdaptIntoAppManifest(xml);
 
-                 catalogURL = String.Format(cynovan.File.CatalogUri, "Default");
+                 catalogURL = String.Format(ApplicationsConstants.File.CatalogUri, "Default");
                     Log.InfoFormat("Attempting to read product catalog: {0}", catalogURL);
                     rawDataStream = httpClient.OpenRead(FileUtils.DownloadToTempFile(catalogURL));
                    
@@ -229,8 +229,8 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
             RegistryKey uninstallKey32 = null;
             RegistryKey uninstallKey64 = null;
 
-                try { uninstallKey64 = Registry.LocalMachine.OpenSubKey(cynovan.ConfigKey.uninstall64RegKey); } catch { }
-                try { uninstallKey32 = Registry.LocalMachine.OpenSubKey(cynovan.ConfigKey.uninstall32RegKey); } catch { }
+                try { uninstallKey64 = Registry.LocalMachine.OpenSubKey(ApplicationsConstants.ConfigKey.uninstall64RegKey); } catch { }
+                try { uninstallKey32 = Registry.LocalMachine.OpenSubKey(ApplicationsConstants.ConfigKey.uninstall32RegKey); } catch { }
 
                 for (int i = 0; i < 2; i++)
                 {

@@ -3,7 +3,7 @@ using System;
 
 namespace Torritix.Updater.WindowsService.DownloadManagerApps
 {
-    public static class cynovan
+    public static class ApplicationsConstants
     {
         /// <summary>
         /// Typically %ALLUSERSPROFILE% meaning:   C:\ProgramData\Torritix\Update\
@@ -68,23 +68,23 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
         {
             get
             {
-                return cynovan.AppNameFull;
+                return ApplicationsConstants.AppNameFull;
             }
         }
 
-        public static string AppDataPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), cynovan.AppDataSubDirectory);
+        public static string AppDataPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), ApplicationsConstants.AppDataSubDirectory);
         /// <summary>
         /// Where we'll log to
         /// By Default for Vista/Win 7:  c:\ProgramData\Torritix\Update\Logs
         /// </summary>
         public static string LogPath = System.IO.Path.Combine(AppDataPath, @"Logs\");
 
-        public static readonly string MainLogFileName = System.IO.Path.Combine(cynovan.LogPath, string.Format(@"TrayApp ({0}).log", Environment.UserName));
+        public static readonly string MainLogFileName = System.IO.Path.Combine(ApplicationsConstants.LogPath, string.Format(@"TrayApp ({0}).log", Environment.UserName));
 
         /// <summary>
         /// The file to write the service startup and shutdown data to
         /// </summary>
-        public static readonly string ServiceLogFileName = System.IO.Path.Combine(cynovan.LogPath, "Service.Log");
+        public static readonly string ServiceLogFileName = System.IO.Path.Combine(ApplicationsConstants.LogPath, "Service.Log");
 
         /// <summary>
         /// Define the URI to our named pipe binding
@@ -165,7 +165,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
             {
                 get
                 {
-                    return (!RegistryHelper.SettingExists(cynovan.ConfigDefault.DonotCheckDigitalSignaturesFlagRegKey));
+                    return (!RegistryHelper.SettingExists(ApplicationsConstants.ConfigDefault.DonotCheckDigitalSignaturesFlagRegKey));
                 }
             }
         }
@@ -254,7 +254,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
             /// </summary>
             public static bool IsUpdateServerInDevMode { get { return RegistryHelper.SettingExists(File.UseDevServerRegKey); } }
 
-            public static string DUPsUri { get { return (IsUpdateServerInDevMode) ? cynovan.File.DUPsUriInDevMode : cynovan.File.DefaultDUPsUriInProductMode; } }
+            public static string DUPsUri { get { return (IsUpdateServerInDevMode) ? ApplicationsConstants.File.DUPsUriInDevMode : ApplicationsConstants.File.DefaultDUPsUriInProductMode; } }
 
             public static string CatalogUri { get { return IsUpdateServerInDevMode ? CatalogUriInDevMode : DefaultCatalogUriInProductMode; } }
 
@@ -289,18 +289,18 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
             /// <summary>
             /// Local application data folder where the UI will pull the new catalog files.
             /// </summary>
-            public static string AppDataPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), cynovan.AppDataSubDirectory);
+            public static string AppDataPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), ApplicationsConstants.AppDataSubDirectory);
 
             /// <summary>
             /// Where we'll log to
             /// By Default for Vista/Win 7:  c:\ProgramData\Torritix\Update\Logs
             /// </summary>
-            public static string LogPath = System.IO.Path.Combine(cynovan.AppDataPath, @"Logs\");
+            public static string LogPath = System.IO.Path.Combine(ApplicationsConstants.AppDataPath, @"Logs\");
 
             /// <summary>
             /// Where the files actually download locally for this tray application.
             /// </summary>
-            public static string DownloadsPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), cynovan.AppDataSubDirectory+"Downloads\\Apps");
+            public static string DownloadsPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), ApplicationsConstants.AppDataSubDirectory+"Downloads\\Apps");
 
             /// <summary>
             /// The command line switch that we provide to the eula window to let it know to display kself
