@@ -522,7 +522,7 @@ namespace Torritix.Updater.WindowsService
 
             try
             {
-                uninstallKeyRegular = RegistryFake4.GetKeyFromKeyName("HKEY_LOCAL_MACHINE\\software\\Microsoft\\Windows\\CurrentVersion\\Uninstall", RegistryFake4.RegistryView.Registry64, false);
+                uninstallKeyRegular = RegistryWow64.GetKeyFromKeyName("HKEY_LOCAL_MACHINE\\software\\Microsoft\\Windows\\CurrentVersion\\Uninstall", RegistryView.Registry64, false);
 
             }
             catch
@@ -532,7 +532,7 @@ namespace Torritix.Updater.WindowsService
 
             try
             {
-                uninstallKeyWow6432 = RegistryFake4.GetKeyFromKeyName("HKEY_LOCAL_MACHINE\\software\\Microsoft\\Windows\\CurrentVersion\\Uninstall", RegistryFake4.RegistryView.Registry32, false);
+                uninstallKeyWow6432 = RegistryWow64.GetKeyFromKeyName("HKEY_LOCAL_MACHINE\\software\\Microsoft\\Windows\\CurrentVersion\\Uninstall", RegistryView.Registry32, false);
 
             }
             catch
