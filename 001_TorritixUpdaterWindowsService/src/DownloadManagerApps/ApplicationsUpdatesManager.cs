@@ -1,5 +1,4 @@
 using Torritix.Updater.Core;
-using dcdr = Torritix.Updater.Core;
 using System;
 using System.Management;
 using System.Linq;
@@ -13,7 +12,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
     {
 
 
-        internal static readonly ILog Log = dcdr.Logging.GetWinServiceLogger();
+        internal static readonly ILog Log = Logging.GetWinServiceLogger();
 
         public ApplicationsUpdatesManager()
         {

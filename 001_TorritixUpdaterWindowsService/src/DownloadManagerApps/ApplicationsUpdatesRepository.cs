@@ -6,7 +6,6 @@ using System.IO;
 using System.Management;
 using System.Xml;
 using Torritix.Updater.Core;
-using dcdr = Torritix.Updater.Core;
 using log4net;
 
 
@@ -15,7 +14,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
 {
     public static class ApplicationsUpdatesRepository
     {
-        private static readonly ILog Log = dcdr.Logging.GetWinServiceLogger();
+        private static readonly ILog Log = Logging.GetWinServiceLogger();
 
         /// <summary>
         /// Reads the product and default catalogs over http, filters them by OS and keeps the newest version of each application.

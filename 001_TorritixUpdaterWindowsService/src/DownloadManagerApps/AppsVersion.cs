@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Torritix.Updater.Core;
-using dcdr = Torritix.Updater.Core;
 using System.Management;
 using log4net;
 
