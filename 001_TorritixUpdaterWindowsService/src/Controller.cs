@@ -94,7 +94,7 @@ namespace Torritix.Updater.WindowsService
             if (null == AppStateData)
                 AppStateData = new AppStateData();
 
-            var userUiSuppresed = RegistryHelper.GetSetting("SuppressUI", 0);
+            var userUiSuppresed = RegistryHelper.GetSetting(k.ConfigKey.SuppressUI, 0);
             if (userUiSuppresed == 1)
                 UiSuppressed = true;
             else
@@ -138,11 +138,11 @@ namespace Torritix.Updater.WindowsService
                 UiTorritixUpdateWcfSession.OnResumeAllOperations += OnResumeAllOperations; 
 
                 this._host = new ServiceHost(typeof (UiTorritixUpdateWcfSession),
-                    new Uri(string.Format("{0}{1}", k.WinSvcPipeBaseUri, "WinSvcReceiverPipe_4e9dbae5-7d0b-4c6f-af63-2dfcae65839d")));
+                    new Uri(string.Format("{0}{1}", k.WinSvcPipeBaseUri, k.WinSvcPipeName)));
 
                 var reliable = new ReliableSessionBindingElement { Ordered = true, InactivityTimeout = TimeSpan.MaxValue };
                 var binding = new CustomBinding(reliable, new NamedPipeTransportBindingElement()) { ReceiveTimeout = TimeSpan.MaxValue };
-                _host.AddServiceEndpoint(typeof(ITorritixUpdateWcfSession), binding, "Receiver_308fb0b1-585f-404c-abb4-6bedfed90039");
+                _host.AddServiceEndpoint(typeof(ITorritixUpdateWcfSession), binding, k.WinSvcEndpointName);
                 _host.Open();
 
                 if (!UiSuppressed)
@@ -159,7 +159,7 @@ namespace Torritix.Updater.WindowsService
                 }
 
                 Log.InfoFormat("Saving polling interval of {0} minutes.", appConfig.PollingIntervalMin);
-                RegistryHelper.SaveSetting("PollingIntervalMinutes", appConfig.PollingIntervalMin);
+                RegistryHelper.SaveSetting(k.ConfigKey.PollingIntervalMinutes, appConfig.PollingIntervalMin);
 
                 if (AppConfigUtil.UpgradeIsRequired(appConfig))
                 {
@@ -168,7 +168,7 @@ namespace Torritix.Updater.WindowsService
                     if (wasDownloaded)
                     {
                         Log.InfoFormat("Stopping windows service because upgrade is about to be installed.");
-                        var service = new ServiceController("TorritixUpdate");
+                        var service = new ServiceController(k.WinSvcName);
                         service.Stop();
                         return true;
                     }
@@ -260,7 +260,7 @@ namespace Torritix.Updater.WindowsService
 
         private void OnSetCriticalityFilter(CriticalityFilter criticalityLevel)
         {
-            RegistryHelper.SaveSetting("Criticality", (int)criticalityLevel);
+            RegistryHelper.SaveSetting(k.ConfigKey.Criticality, (int)criticalityLevel);
         }
 
       
@@ -355,10 +355,10 @@ namespace Torritix.Updater.WindowsService
             _host.Close();
             
             Log.Debug("Opening WCF connections");
-            _host = new ServiceHost(typeof(UiTorritixUpdateWcfSession), new Uri(string.Format("{0}{1}", k.WinSvcPipeBaseUri, "WinSvcReceiverPipe_4e9dbae5-7d0b-4c6f-af63-2dfcae65839d")));
+            _host = new ServiceHost(typeof(UiTorritixUpdateWcfSession), new Uri(string.Format("{0}{1}", k.WinSvcPipeBaseUri, k.WinSvcPipeName)));
             var reliable = new ReliableSessionBindingElement() { Ordered = true, InactivityTimeout = TimeSpan.MaxValue };
             var binding = new CustomBinding(reliable, new NamedPipeTransportBindingElement()) { ReceiveTimeout = TimeSpan.MaxValue };
-            _host.AddServiceEndpoint(typeof(ITorritixUpdateWcfSession), binding, "Receiver_308fb0b1-585f-404c-abb4-6bedfed90039");
+            _host.AddServiceEndpoint(typeof(ITorritixUpdateWcfSession), binding, k.WinSvcEndpointName);
             _host.Open();
         }
 
@@ -469,14 +469,14 @@ namespace Torritix.Updater.WindowsService
                                 else
                                 {
                                     Log.InfoFormat("Saving polling interval of {0} minutes.", appConfig.PollingIntervalMin);
-                                    RegistryHelper.SaveSetting("PollingIntervalMinutes", appConfig.PollingIntervalMin);
+                                    RegistryHelper.SaveSetting(k.ConfigKey.PollingIntervalMinutes, appConfig.PollingIntervalMin);
                                     if (AppConfigUtil.UpgradeIsRequired(appConfig))
                                     {
                                         Log.Warn("Upgrade is required; starting upgrade.");
                                         var wasDownloaded = AppConfigUtil.UpgradeClient(appConfig);
                                         if (wasDownloaded)
                                         {
-                                            var service = new ServiceController("TorritixUpdate");
+                                            var service = new ServiceController(k.WinSvcName);
                                             service.Stop();
                                             break;
                                         }
@@ -494,7 +494,7 @@ namespace Torritix.Updater.WindowsService
                                 Log.Error("Error processing app config.", ex);
                             }
 
-                            var autoupdateApps = RegistryHelper.GetSetting("AutoUpdateApps", 0);
+                            var autoupdateApps = RegistryHelper.GetSetting(k.ConfigKey.AutoUpdateApps, 0);
                             if (autoupdateApps == 1)
                             {
                                 Log.Info("Checking for application updates...");
@@ -606,7 +606,7 @@ namespace Torritix.Updater.WindowsService
 
                     //File available locations
                     //RelativeFilePath, DownloadPath, LocalFilePath
-                    pnpDevice.DownloadUrl = "http://updates.example/Applications/downloads/" + application.Files[0].SourceFilenameRelative.Replace("\\", "/");
+                    pnpDevice.DownloadUrl = ApplicationsConstants.File.DefaultDUPsUriInProductMode + application.Files[0].SourceFilenameRelative.Replace("\\", "/");
                     pnpDevice.Path = System.IO.Path.GetDirectoryName(application.Files[0].SourceFilenameRelative);
                     pnpDevice.FileName = System.IO.Path.GetFileName(application.Files[0].SourceFilenameRelative);
 

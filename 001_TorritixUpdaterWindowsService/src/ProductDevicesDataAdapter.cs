@@ -40,21 +40,21 @@ namespace Torritix.Updater.WindowsService
                     {
                         try
                         {
-                            Log.InfoFormat("Attempting to read DEV SERVER product catalog: {0}", "http://staging.example/noauth/dnd/catalog/Products.gz");
-                            localCatalog = FileUtils.DownloadToTempFile("http://staging.example/noauth/dnd/catalog/Products.gz");
+                            Log.InfoFormat("Attempting to read DEV SERVER product catalog: {0}", AppConstants.File.CatalogTestUri);
+                            localCatalog = FileUtils.DownloadToTempFile(AppConstants.File.CatalogTestUri);
                             s = wClient.OpenRead(localCatalog);
                         }
                         catch
                         {
-                            Log.InfoFormat("Attempting to read product catalog: {0}", "http://updates.example/Catalog/Products.gz");
-                            localCatalog = FileUtils.DownloadToTempFile("http://updates.example/Catalog/Products.gz");
+                            Log.InfoFormat("Attempting to read product catalog: {0}", AppConstants.File.CatalogUri);
+                            localCatalog = FileUtils.DownloadToTempFile(AppConstants.File.CatalogUri);
                             s = wClient.OpenRead(localCatalog);
                         }
                     }
                     else
                     {
-                        Log.InfoFormat("Attempting to read product catalog: {0}", "http://updates.example/Catalog/Products.gz");
-                        localCatalog = FileUtils.DownloadToTempFile("http://updates.example/Catalog/Products.gz");
+                        Log.InfoFormat("Attempting to read product catalog: {0}", AppConstants.File.CatalogUri);
+                        localCatalog = FileUtils.DownloadToTempFile(AppConstants.File.CatalogUri);
                         s = wClient.OpenRead(localCatalog);
                     }
                     using (GZipStream gz = new GZipStream(s, CompressionMode.Decompress))
@@ -188,8 +188,8 @@ namespace Torritix.Updater.WindowsService
 
         public List<Device> GetDevicesForProduct(String productCode)
         {
-            var productDevicesFeedUri = new Uri(String.Format("http://updates.example/Catalog/Devices/{0}.gz", productCode));
-            var DevServerProductDevicesFeedUri = new Uri(String.Format("http://staging.example/noauth/dnd/devices/{0}.gz", productCode));
+            var productDevicesFeedUri = new Uri(String.Format(AppConstants.File.DevicesUri, productCode));
+            var DevServerProductDevicesFeedUri = new Uri(String.Format(AppConstants.File.DevicesTestUri, productCode));
 
             try
             {
@@ -353,8 +353,8 @@ namespace Torritix.Updater.WindowsService
 
         public List<PnpDevice> GetDevicesFromCatalog(String productCode, List<Device> catalogDevices)
         {
-            var productDevicesDriverFeedUri = new Uri(String.Format("http://updates.example/Catalog/Drivers/{0}.gz", productCode));
-            var DevServerProductDevicesDriverFeedUri = new Uri(String.Format("http://staging.example/noauth/dnd/Drivers/{0}.gz", productCode));
+            var productDevicesDriverFeedUri = new Uri(String.Format(AppConstants.File.DriversUri, productCode));
+            var DevServerProductDevicesDriverFeedUri = new Uri(String.Format(AppConstants.File.DriversTestUri, productCode));
             try
             {
                 var ProductDeviceItems = new List<PnpDevice>();
@@ -467,7 +467,7 @@ namespace Torritix.Updater.WindowsService
                                 deviceItem.releaseDate = "5/19/2006";
                             }
 
-                            var userLevel = RegistryHelper.GetSetting("Criticality", 2);
+                            var userLevel = RegistryHelper.GetSetting(AppConstants.ConfigKey.Criticality, 2);
 
                             if (userLevel == 1)
                             {
@@ -684,7 +684,7 @@ namespace Torritix.Updater.WindowsService
             }
             catch (System.Exception ex)
             {
-                Log.InfoFormat("Exception attempting to parse: {0}\n{1}", "http://updates.example/Catalog/Devices/{0}.gz", ex);
+                Log.InfoFormat("Exception attempting to parse: {0}\n{1}", AppConstants.File.DevicesUri, ex);
             }
             return null;
         }

@@ -16,14 +16,14 @@ namespace Torritix.Updater.WinSvcAdmin
             try
             {
                 // Check if we can start service in 14 days.
-                DateTime oobeDate = RegistryHelper.GetSetting("OobeDate", DateTime.Now);
+                DateTime oobeDate = RegistryHelper.GetSetting(AppConstants.ConfigKey.OobeDate, DateTime.Now);
                 TimeSpan oobeEligiblity = DateTime.Now.Subtract(oobeDate);
 
-                if(oobeEligiblity.Days < 14)
+                if(oobeEligiblity.Days < AppConstants.ConfigDefault.NumDormantDays)
                 {
-                    var logEntry = DateTime.Now.Subtract(TimeSpan.FromDays(14));
-                    Log.InfoFormat("WinSvcAdmin: Manually setting {0} to {1}.", "OobeDate", logEntry);
-                    RegistryHelper.SaveSetting("OobeDate", logEntry);
+                    var logEntry = DateTime.Now.Subtract(TimeSpan.FromDays(AppConstants.ConfigDefault.NumDormantDays));
+                    Log.InfoFormat("WinSvcAdmin: Manually setting {0} to {1}.", AppConstants.ConfigKey.OobeDate, logEntry);
+                    RegistryHelper.SaveSetting(AppConstants.ConfigKey.OobeDate, logEntry);
                 }
 
             }
@@ -35,16 +35,16 @@ namespace Torritix.Updater.WinSvcAdmin
             // Check service status.
             try
             {
-                var serviceStatus = WinServiceUtils.GetServiceStatus("TorritixUpdate");
+                var serviceStatus = WinServiceUtils.GetServiceStatus(AppConstants.WinSvcName);
 
                 Log.DebugFormat("WinSvcAdmin: Windows Service status is '{0}'.", serviceStatus);
 
                 Log.Info("Attempting to start windows service.");
                 // Start the service.
-                WinServiceUtils.StartService("TorritixUpdate");
+                WinServiceUtils.StartService(AppConstants.WinSvcName);
 
                 // Check if started.
-                serviceStatus = WinServiceUtils.GetServiceStatus("TorritixUpdate");
+                serviceStatus = WinServiceUtils.GetServiceStatus(AppConstants.WinSvcName);
                 Log.DebugFormat("WinSvcAdmin: Windows Service status is now '{0}'.", serviceStatus);
             }
             catch(Exception ex)

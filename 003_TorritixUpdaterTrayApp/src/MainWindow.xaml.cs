@@ -73,7 +73,7 @@ namespace Torritix.Updater.TrayApp
         /// Minutes between automatic polls, read from the registry with a default of 60*24*10 =
         /// 14,400 minutes, which is ten days.
         /// </summary>
-        private int _pollingIntervalMinutes = RegistryHelper.GetSetting("PollingIntervalMinutes", 60*24*10);
+        private int _pollingIntervalMinutes = RegistryHelper.GetSetting(Constants.ConfigKey.PollingIntervalMinutes, Constants.ConfigDefault.PollingIntervalMinutes);
         /// <summary>
         /// Mirror of the AutoCheckEnabled setting; PollingTimerExpired checks it on each expiry,
         /// and UpdateUiState reads it to decide whether to add the next scan date to the tooltip.
@@ -501,7 +501,7 @@ namespace Torritix.Updater.TrayApp
         /// </summary>
         private void CheckAutoCheckEnabled()
         {
-            _autoCheckEnabled = RegistryHelper.GetSetting("AutoCheckEnabled", 0) == 1;
+            _autoCheckEnabled = RegistryHelper.GetSetting(Constants.ConfigKey.AutoCheckEnabled, 0) == 1;
             SysTrayMenuAutoCheck.IsChecked = _autoCheckEnabled;
         }
 
@@ -519,11 +519,11 @@ namespace Torritix.Updater.TrayApp
                 if (!_hideIntroBalloon)
                     showIntroBalloon = true;
 
-                if (RegistryHelper.GetSetting("IntroBalloonShown", 0) == 0 &&
-                    RegistryHelper.GetSetting("InstallType", 0) == (int)Constants.InstallType.User)
+                if (RegistryHelper.GetSetting(Constants.ConfigKey.IntroBalloonShown, 0) == 0 &&
+                    RegistryHelper.GetSetting(Constants.ConfigKey.AppInstallType, 0) == (int)Constants.InstallType.User)
                 {
                     showIntroBalloon = true;
-                    TorritixUpdateWcfClient.SetAppSetting("IntroBalloonShown", 1);
+                    TorritixUpdateWcfClient.SetAppSetting(Constants.ConfigKey.IntroBalloonShown, 1);
                 }
 
                 if (showIntroBalloon) trayIcon.ShowBalloonTip("Torritix Update", Strings.MessageIntro, BalloonIcon.Info);
@@ -933,7 +933,7 @@ namespace Torritix.Updater.TrayApp
             // If not checked, enable:
             if (menuItemIsChecked == false)
             {
-                TorritixUpdateWcfClient.SetAppSetting("AutoCheckEnabled", 1);
+                TorritixUpdateWcfClient.SetAppSetting(Constants.ConfigKey.AutoCheckEnabled, 1);
                 SysTrayMenuAutoCheck.IsChecked = true;
                 _autoCheckEnabled = true;
                 if (_pollingTimer != null)
@@ -946,7 +946,7 @@ namespace Torritix.Updater.TrayApp
             {
                 if (menuItemIsChecked == autoCheckIsChecked)
                 {
-                    TorritixUpdateWcfClient.SetAppSetting("AutoCheckEnabled", 0);
+                    TorritixUpdateWcfClient.SetAppSetting(Constants.ConfigKey.AutoCheckEnabled, 0);
                     SysTrayMenuAutoCheck.IsChecked = false;
                     _autoCheckEnabled = false;
 

@@ -59,7 +59,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
             foreach (IBackgroundCopyJob currentJob in enumMsBitsJobs)
             {
                 currentJob.GetDisplayName(out tempDisplayName);
-                if (tempDisplayName.Contains("BITS_TorritixUpdateApps_"))
+                if (tempDisplayName.Contains(ApplicationsConstants.File.BitsJobsHeader))
                 {
                     currentJob.GetId(ref tempID);
                     var newPair = new KeyValuePair<GUID, IBackgroundCopyJob>(tempID, currentJob);
@@ -80,7 +80,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
 
         private string DeriveJobName(string uniqueID, string sourceUrl)
         {
-            return uniqueID + "_BITS_TorritixUpdateApps_" + Path.GetFileNameWithoutExtension(sourceUrl) + "_" + Guid.NewGuid();
+            return uniqueID + "_" + ApplicationsConstants.File.BitsJobsHeader + Path.GetFileNameWithoutExtension(sourceUrl) + "_" + Guid.NewGuid();
         }
 
         /// <summary>
