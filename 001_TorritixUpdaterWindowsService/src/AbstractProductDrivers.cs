@@ -95,9 +95,8 @@ namespace Torritix.Updater.WindowsService
                 {
                     Log.InfoFormat("Searching for drivers matching OS version: {0}", validOs.OSCode);
 
-                    foreach (PnpDevice pnpDevice in allCatalogDrivers)
+                    foreach (PnpDevice catalogDriver in allCatalogDrivers)
                     {
-                        var catalogDriver = pnpDevice;
                         if (catalogDriver.ComponentType.ToUpper() == "APP")
                         {
                             continue;
@@ -128,10 +127,8 @@ namespace Torritix.Updater.WindowsService
                     //match devices
                     foreach (PnpDevice scannedPnpDevice in scannedDrivers.pnpDevices)
                     {
-                        foreach (PnpDevice availableUpdate in possibleUpdates)
+                        foreach (PnpDevice catalogUpdate in possibleUpdates)
                         {
-
-                            var catalogUpdate = availableUpdate;
 
                             foreach (PnpDevice.PciInfo catalogPciInfo in catalogUpdate.pciInfo)
                             {
@@ -272,9 +269,8 @@ namespace Torritix.Updater.WindowsService
         {
             ProductDevice selectedUpdate = new ProductDevice();
             List<ProductDevice> pnpFourPart = new List<ProductDevice>();
-            foreach (ProductDevice pnp in matches)
+            foreach (ProductDevice catProdDriver in matches)
             {
-                var catProdDriver = pnp;
                 if (catProdDriver.numPnpIdPartMatches == 4)
                 {
                     pnpFourPart.Add(catProdDriver);
@@ -288,9 +284,8 @@ namespace Torritix.Updater.WindowsService
                 return null;
             }
 
-            foreach (ProductDevice pnp in matches)
+            foreach (ProductDevice catProdDriver in matches)
             {
-                var catProdDriver = pnp;
                 if (catProdDriver.numPnpIdPartMatches == 3)
                 {
                     pnpFourPart.Add(catProdDriver);
@@ -304,9 +299,8 @@ namespace Torritix.Updater.WindowsService
                 return null;
             }
 
-            foreach (ProductDevice pnp in matches)
+            foreach (ProductDevice catProdDriver in matches)
             {
-                var catProdDriver = pnp;
                 if (catProdDriver.numPnpIdPartMatches == 2)
                 {
                     pnpFourPart.Add(catProdDriver);
@@ -383,10 +377,8 @@ namespace Torritix.Updater.WindowsService
             bool checkReleaseDate = false;
             ProductDevice latestDriver = null;
             Version latestVersion = new Version("0.0.0.0");
-            foreach (ProductDevice device in devices)
+            foreach (ProductDevice dev in devices)
             {
-                
-                ProductDevice dev = device;
                 string catVer = MiscUtils.removeCharactersInRev(dev.PnpDevice.driverVersion);
                 if (!MiscUtils.ValidateDriverVersion(catVer))
                 {
@@ -423,8 +415,7 @@ namespace Torritix.Updater.WindowsService
                 Version scannedVersion = new Version(latestDriver.scannedVersion);
                 if (IsMSDefaultDriver(latestDriver.scannedVersion)) return latestDriver; //always update MS drivers
                 Log.InfoFormat("Checking scanned rev number: {0} against catalog rev number: {1} for driver: {2}", latestDriver.scannedVersion, latestVersion, latestDriver.PnpDevice.display);
-                var versionCheck = -1;
-                versionCheck = scannedVersion.CompareTo(latestVersion);
+                var versionCheck = scannedVersion.CompareTo(latestVersion);
                 if (versionCheck < 0) return latestDriver; //scanned revision is older than catalog revision
                 return null;
 
@@ -435,9 +426,8 @@ namespace Torritix.Updater.WindowsService
                 {
                     DateTime latestDateTime = Convert.ToDateTime("6/21/2010 12:00:00 AM", CultureInfo.InvariantCulture);
                     ProductDevice latestDateTimeUpdate = null;
-                    foreach (ProductDevice device in devices)
+                    foreach (ProductDevice dev in devices)
                     {
-                        var dev = device;
                         DateTime catDate = Convert.ToDateTime(dev.PnpDevice.releaseDate, CultureInfo.InvariantCulture);
                         if (catDate > latestDateTime)
                         {

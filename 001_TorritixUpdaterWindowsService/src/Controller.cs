@@ -836,7 +836,7 @@ namespace Torritix.Updater.WindowsService
 
         #region download throttler state access
 
-        private System.Nullable<DateTime> _lastStatusUpdateTime;
+        private DateTime? _lastStatusUpdateTime;
 
         public void UpdateDriverDownloadState(PnpDevice pnpDevice, GenericDownloadState state, UInt64 bytesDownloaded, UInt64 bytesTotal)
         {

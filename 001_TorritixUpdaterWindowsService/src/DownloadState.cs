@@ -65,22 +65,15 @@ namespace Torritix.Updater.WindowsService
 		public void ReadXml(System.Xml.XmlReader reader)
 		{
 			// Any exception from reading or parsing reaches the caller.
-			try
+			// When Read returns false, nothing is parsed and all three properties keep their
+			// defaults.
+			if (reader.Read())
 			{
-				// When Read returns false, nothing is parsed and all three properties keep their
-				// defaults.
-				if (reader.Read())
-				{
-					State = (DownloadManagerImpl.GenericDownloadState)Enum.Parse(typeof(DownloadManagerImpl.GenericDownloadState), reader.GetAttribute("state"));
-					BytesTransferred = ulong.Parse(reader.GetAttribute("trnsf"));
-					BytesTotal = ulong.Parse(reader.GetAttribute("total"));
-					reader.ReadStartElement("DownloadState");
-					reader.ReadEndElement();
-				}
-			}
-			catch (Exception)
-			{
-				throw;
+				State = (DownloadManagerImpl.GenericDownloadState)Enum.Parse(typeof(DownloadManagerImpl.GenericDownloadState), reader.GetAttribute("state"));
+				BytesTransferred = ulong.Parse(reader.GetAttribute("trnsf"));
+				BytesTotal = ulong.Parse(reader.GetAttribute("total"));
+				reader.ReadStartElement("DownloadState");
+				reader.ReadEndElement();
 			}
 		}
 		/// <summary>

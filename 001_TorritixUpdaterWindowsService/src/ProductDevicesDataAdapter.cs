@@ -86,9 +86,8 @@ namespace Torritix.Updater.WindowsService
 
                 Log.InfoFormat("Searching Products catalog for systemID: {0}", systemID);
 
-                foreach (var productNode in productNodes)
+                foreach (XmlNode product in productNodes)
                 {
-                    XmlNode product = (XmlNode)productNode;
                     if (product.Attributes != null)
                     {
                         allProducts.Add(product);
@@ -145,9 +144,8 @@ namespace Torritix.Updater.WindowsService
                     if (productHits.Count > 1)
                         hitsToSearch = productHits;
                     
-                    foreach (XmlNode productNode in hitsToSearch)
+                    foreach (XmlNode product in hitsToSearch)
                     {
-                        XmlNode product = (XmlNode)productNode;
                         if (product.Attributes != null)
                         {
                             var name = product.Attributes["Name"].Value.ToUpper();                            
@@ -451,7 +449,7 @@ namespace Torritix.Updater.WindowsService
 
                             try
                             {
-                                deviceItem.reboot = (xmlNode.Attributes["Reboot"].Value.ToUpper() == "Y" ? 1 : 0) != 0;
+                                deviceItem.reboot = xmlNode.Attributes["Reboot"].Value.ToUpper() == "Y";
                             }
                             catch
                             {

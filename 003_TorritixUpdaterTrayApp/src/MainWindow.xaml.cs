@@ -520,7 +520,7 @@ namespace Torritix.Updater.TrayApp
                     showIntroBalloon = true;
 
                 if (RegistryHelper.GetSetting(Constants.ConfigKey.IntroBalloonShown, 0) == 0 &&
-                    RegistryHelper.GetSetting(Constants.ConfigKey.AppInstallType, 0) == (int)Constants.InstallType.User)
+                    RegistryHelper.GetSetting(Constants.ConfigKey.AppInstallType, 0) == Constants.InstallType.User)
                 {
                     showIntroBalloon = true;
                     TorritixUpdateWcfClient.SetAppSetting(Constants.ConfigKey.IntroBalloonShown, 1);

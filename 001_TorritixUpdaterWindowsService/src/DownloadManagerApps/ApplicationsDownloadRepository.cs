@@ -426,7 +426,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
                         Progress = (temporaryBackgroundCopyJobProgress.BytesTransferred.ToString() + " out of "
                             + temporaryBackgroundCopyJobProgress.BytesTotal.ToString() + " bytes - "
                             + temporaryBackgroundCopyJobProgress.FilesTransferred.ToString() + " out of "
-                            + temporaryBackgroundCopyJobProgress.FilesTotal.ToString() + " files" + ""),
+                            + temporaryBackgroundCopyJobProgress.FilesTotal.ToString() + " files"),
                         Status = temporaryBackgroundCopyJobState.ToString(),
                         ApplicationCategory = temporaryBackgroundCopyJobType.ToString(),
                         AppDownloadId = JobKey(tempId)
@@ -455,7 +455,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
                             DestinationPath = tempDestinationPath,
                             BytesTotal = (long)temporaryFileProgress.BytesTotal,
                             BytesTransferred = (long)temporaryFileProgress.BytesTransferred,
-                            IsCompleted = (!(temporaryFileProgress.Completed == 0)),
+                            IsCompleted = temporaryFileProgress.Completed != 0,
                             DownloadStatus = (temporaryFileProgress.Completed != 0)
                                                  ? "Completed"
                                                  : ("Not completed " + temporaryFileProgress.BytesTransferred.ToString()

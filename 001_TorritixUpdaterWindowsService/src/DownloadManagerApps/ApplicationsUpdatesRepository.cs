@@ -60,8 +60,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
                     if (defaultManifest != null)
                     foreach (ApplicationContract item in  defaultManifest.Applications)
                         {
-                            var tmp = item;
-                            manifest.Applications.Add(tmp);
+                            manifest.Applications.Add(item);
                         }
 
                     string os_version = MiscUtils.GetTorritixOsVersion();
@@ -112,8 +111,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
                             listB.Clear();
                             foreach(var tempAppcontract in listD)
                             {
-                                var tmp = tempAppcontract;
-                                listB.Add(tmp);
+                                listB.Add(tempAppcontract);
                             }
                             listD.Clear();
 
@@ -298,7 +296,7 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
         {
             if (string.IsNullOrEmpty(candidate)) return false;
             return (string.Equals(candidate[0].ToString(), "y", StringComparison.InvariantCultureIgnoreCase) ||
-                string.Equals(candidate[0].ToString(), "t", StringComparison.InvariantCultureIgnoreCase)) ? true : false;
+                string.Equals(candidate[0].ToString(), "t", StringComparison.InvariantCultureIgnoreCase));
         }
         #endregion
 

@@ -98,7 +98,6 @@ namespace Torritix.Updater.WindowsService.DownloadManagerApps
 		#region Torritix Dup Client Methods
 		public void Initialize(string uniqueID, string key)
 		{
-			uniqueId = uniqueID; 
 			uniqueId = uniqueID;
 			if (OnInitialize != null)
 				if (!OnInitialize(uniqueID, key))

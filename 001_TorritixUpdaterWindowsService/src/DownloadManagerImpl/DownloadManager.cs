@@ -192,12 +192,12 @@ namespace Torritix.Updater.WindowsService.DownloadManagerImpl
             _thread.Start();
         }
 
-        public bool Initialized { get { return !(null == _thread); } }
+        public bool Initialized { get { return null != _thread; } }
 
         public void Dispose()
         {
             Log.Debug("DownloadManager.Dispose()");
-            if (!(null == _thread))
+            if (null != _thread)
             {
                 _threadIsRunning = false;
                 PingWorkingThread();
