@@ -21,9 +21,9 @@ namespace Torritix.Updater.WinSvcAdmin
 
                 if(oobeEligiblity.Days < AppConstants.ConfigDefault.NumDormantDays)
                 {
-                    var logEntry = DateTime.Now.Subtract(TimeSpan.FromDays(AppConstants.ConfigDefault.NumDormantDays));
-                    Log.InfoFormat("WinSvcAdmin: Manually setting {0} to {1}.", AppConstants.ConfigKey.OobeDate, logEntry);
-                    RegistryHelper.SaveSetting(AppConstants.ConfigKey.OobeDate, logEntry);
+                    var newOobeDate = DateTime.Now.Subtract(TimeSpan.FromDays(AppConstants.ConfigDefault.NumDormantDays));
+                    Log.InfoFormat("WinSvcAdmin: Manually setting {0} to {1}.", AppConstants.ConfigKey.OobeDate, newOobeDate);
+                    RegistryHelper.SaveSetting(AppConstants.ConfigKey.OobeDate, newOobeDate);
                 }
 
             }
